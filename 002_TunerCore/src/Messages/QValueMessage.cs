@@ -1,0 +1,28 @@
+namespace Tuner.Core.Messages
+{
+    using Tuner.Core.Messages;
+
+    internal class QValueMessage : Message
+    {
+        public int Channel { get; set; }
+
+        public int Index { get; set; }
+
+        public int QValue { get; set; }
+
+        public override byte[] Encode()
+        {
+            // Sets the Q of a single band as one byte, which wraps above 255.
+            Code = 0xE1;
+            return Pack(new byte[] {
+                (byte)Channel, (byte)Index,
+                (byte)QValue
+            });
+        }
+
+        public override string ToString()
+        {
+            return $"QValueMessage(Channel:{Channel} Index:{Index} QValue:{QValue})";
+        }
+    }
+}
