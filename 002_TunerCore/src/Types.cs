@@ -33,3 +33,26 @@ internal interface IFrameHandler
     /// <param name="repo">数据源（<see cref="Repository"/> 的实例）。</param>
     void Handle(byte[] frame, Repository repo);
 }
+
+/// <summary>
+/// 标记处理器所处理的帧 ID（帧头与代码的大写十六进制，如 "FA00"）。
+/// </summary>
+[System.AttributeUsage(System.AttributeTargets.Class)]
+internal sealed class FrameHandlerAttribute(string frameId) : System.Attribute
+{
+    /// <summary>
+    /// 帧 ID。
+    /// </summary>
+    public string FrameId { get; } = frameId;
+}
+
+/// <summary>
+/// 全景音效请求类别。
+/// </summary>
+public enum PanoramicType
+{
+    /// <summary>
+    /// 环绕与低音数据（设备以 FA03 应答）。
+    /// </summary>
+    SurroundBass = 3,
+}

@@ -24,7 +24,7 @@ internal class EqualizerDelayViewModel : ObservableObject
     {
         DoVolumeCommand = new RelayCommand<Tuple<int,int>>(t => SetVolume(t.Item1, t.Item2));
         DoSoloCommand = new RelayCommand<int>(channel => Messenger.SendMuteMessage(channel));
-        DoDelayCommand = new RelayCommand<int>(channel => Messenger.SendDelayMessage(channel));
+        DoDelayCommand = new RelayCommand<int>(channel => DelayTargets(channel).ForEach(Messenger.SendDelayMessage));
         DoStepCommand = new RelayCommand<Tuple<int,int>>(t => StepDelay(t.Item1, t.Item2));
         // Only marks the channel. Nothing is sent until a step or delay command uses the
         // selection.
@@ -288,12 +288,7 @@ internal class EqualizerDelayViewModel : ObservableObject
 
     private void StepDelay(int channel, int delta)
     {
-        // When the stepped channel is marked, every marked channel steps together; otherwise only
-        // that channel steps.
-        var targets = DelaySelected[channel]
-            ? Enumerable.Range(0, 16).Where(i => DelaySelected[i]).ToList()
-            : new List<int> { channel };
-        foreach (int ch in targets)
+        foreach (int ch in DelayTargets(channel))
         {
             int nv = Repo.ActiveEffect.Delays[ch] + delta;
             // Each channel that would leave 0..1000 is left unchanged, while the other channels
@@ -301,6 +296,14 @@ internal class EqualizerDelayViewModel : ObservableObject
             if (nv >= 0 && nv <= 1000) Repo.ActiveEffect.Delays[ch] = nv;
         }
     }
+
+    /// <summary>
+    /// When the channel is marked, every marked channel steps and is sent together; otherwise only
+    /// that channel.
+    /// </summary>
+    private List<int> DelayTargets(int channel) => DelaySelected[channel]
+        ? Enumerable.Range(0, 16).Where(i => DelaySelected[i]).ToList()
+        : new List<int> { channel };
 
     // ── Volume (proportional linking) ──
 

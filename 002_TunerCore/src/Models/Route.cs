@@ -10,6 +10,17 @@ namespace Tuner.Core.Models
     public partial class Route : ObservableObject
     {
         /// <summary>
+        /// 路由类别：高电平、低电平、数字、混音
+        /// </summary>
+        public enum RouteTypes
+        {
+            High,
+            Low,
+            Digit,
+            Mix,
+        }
+
+        /// <summary>
         /// 百分比
         /// </summary>
         [ObservableProperty]
