@@ -107,6 +107,20 @@ namespace Tuner.Core
         public static void SendPasswordMessage(int password) => Send(new PasswordMessage { Password = password });
 
         /// <summary>
+        /// 以密码解锁设备。
+        /// </summary>
+        public static void SendAuthenticateMessage(int password) => Send(new AuthenticateMessage { Password = password });
+
+        public static void SendMasterVolumeMessage() => Send(new MasterVolumeMessage { MasterVolume = (byte)Active.MasterVolume });
+
+        public static void SendSourceMessage() => Send(new SourceMessage { Source = (byte)Repo.Source });
+
+        /// <summary>
+        /// 把当前设置写入设备的指定模式。
+        /// </summary>
+        public static void SendSaveMessage(int mode) => Send(new SaveMessage { Mode = (byte)mode });
+
+        /// <summary>
         /// 路由类别 0 高电平、1 低电平、2 数字、3 混音；带上该输入的极性与该路由的百分比。
         /// </summary>
         public static void SendRouteMessage(int type, int input, int output)

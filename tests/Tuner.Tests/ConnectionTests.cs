@@ -126,6 +126,8 @@ public class ConnectionTests
         using var dsp = new PseudoDsp();
         dsp.Write(PseudoDsp.Frame(0xEF, 0xF6, 1));
         Assert.True(PseudoDsp.Until(() => Repo.IsPasswordRequired));
+        Messenger.SendAuthenticateMessage(123456);
+        Assert.Equal(PseudoDsp.Frame(0xEF, 0xF0, 0, 0x00, 0x01, 0xE2, 0x40, 1, 2, 0, 0), dsp.Next());
 
         dsp.Write(PseudoDsp.Frame(0xEF, 0xF6, 2));
         Assert.True(PseudoDsp.Until(() => Repo.IsPasswordWrong));

@@ -243,6 +243,20 @@ public class EditingTests
     }
 
     [Fact]
+    public void DashboardMasterVolumeSourceAndSaveAreSent()
+    {
+        using var dsp = new PseudoDsp();
+        Repo.ActiveEffect.MasterVolume = -12;
+        Messenger.SendMasterVolumeMessage();
+        Assert.Equal(Sent(0x07, unchecked((byte)-12)), dsp.Next());
+        Repo.Source = 8;
+        Messenger.SendSourceMessage();
+        Assert.Equal(Sent(0x05, 8), dsp.Next());
+        Messenger.SendSaveMessage(4);
+        Assert.Equal(Sent(0xF3, 4), dsp.Next());
+    }
+
+    [Fact]
     public void DeviceSettingsAreSent()
     {
         using var dsp = new PseudoDsp();

@@ -168,6 +168,7 @@ namespace Tuner.UI.B.Views
                            { "正在载入...", "Loading..." },
                            { "请输入密码", "Enter Password" }, { "密码错误，请重新输入", "Wrong password, try again" },
                            { "确定", "OK" }, { "取消", "Cancel" },
+                           { "重命名", "Rename" }, { "导入失败", "Import failed" },
                            // EQ 滤波器控件
                            { "类型", "Type" },
                            { "巴特沃斯", "Butterworth" }, { "贝塞尔", "Bessel" }, { "切比雪夫", "Chebyshev" },
