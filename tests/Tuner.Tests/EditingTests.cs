@@ -226,6 +226,16 @@ public class EditingTests
     }
 
     [Fact]
+    public void ModeThatTheDspAnnouncesBecomesCurrent()
+    {
+        using var dsp = new PseudoDsp();
+        dsp.Write(Sent(0x01, 4));
+        Assert.True(PseudoDsp.Until(() => Repo.CurrentMode == 4));
+        Assert.Same(Repo.Effects[4], Repo.ActiveEffect);
+        Repo.SwitchModeTo(0, false);
+    }
+
+    [Fact]
     public void SwitchingToTheSameModeStillAnnouncesTheActiveEffect()
     {
         Repo.SwitchModeTo(0, false);

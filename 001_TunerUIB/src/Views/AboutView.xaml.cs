@@ -153,6 +153,8 @@ namespace Tuner.UI.B.Views
             SetTextBlock("BtnReserve1", L("预留1"));
             SetTextBlock("BtnReserve2", L("预留2"));
             SetTextBlock("BtnReserve3", L("预留3"));
+            // The DSP's button names win over the localized text.
+            RefreshReserveChecks();
             
             // 语言按钮
             SetTextBlock("TbLangZh", L("中文"));
@@ -498,7 +500,7 @@ namespace Tuner.UI.B.Views
         }
 
         /// <summary>把主机 source 映射到跟随设置的输入源索引；找不到返回 -1。</summary>
-        private static int SourceToFollowIndex(int source)
+        internal static int SourceToFollowIndex(int source)
         {
             // Several device source codes share one follow slot. For example, 3 and 4 both map to
             // the digital list (0), and 8, 9 and 14 map to the Bluetooth/OTG/USB list (3).

@@ -755,7 +755,7 @@ namespace Tuner.Core.Controls
             // Keeps the high-pass cutoff from passing the low-pass cutoff. The low-pass handler
             // applies the mirror-image limit.
             newFreq = Math.Min(newFreq, LowPassFreq);
-            HighPassFreq = newFreq;
+            SetCurrentValue(HighPassFreqProperty, newFreq);
             // The handle is re-placed at the rounded frequency rather than the raw pointer
             // position, so it always sits exactly on the value that was reported.
             double snapX = FreqToX(newFreq);
@@ -784,7 +784,7 @@ namespace Tuner.Core.Controls
             newX = Math.Max(PadL, Math.Min(W - PadR, newX));
             double newFreq = Math.Max(FreqMin, Math.Min(FreqMax, Math.Round(XToFreq(newX))));
             newFreq = Math.Max(newFreq, HighPassFreq);
-            LowPassFreq = newFreq;
+            SetCurrentValue(LowPassFreqProperty, newFreq);
             double snapX = FreqToX(newFreq);
             Canvas.SetLeft(_lpThumb, snapX - FilterThumbHalf);
             PositionFilterLine(_lpDragLine, snapX);

@@ -37,6 +37,8 @@ internal class FilterTypeHandler : IFrameHandler
                     effect.CrossOvers[i].LowType = data2 & 0x0f;
                 }
             }
+            // The pages show the types only after a reload.
+            repo.SwitchModeTo(repo.CurrentMode, false);
         });
     }
 }
