@@ -36,7 +36,7 @@ namespace Tuner.Core.Messages3
         /// </summary>
         public static ReadOnlySpan<byte> ParsePayload(byte[] frame)
         {
-            return frame.AsSpan(5, frame.Length - 6);
+            return Messages.Message.ParsePayload(frame);
         }
     }
 }
