@@ -356,6 +356,8 @@ namespace Tuner.Core
 
                 byte[] buffer = new byte[bytes];
                 int read = sp.Read(buffer, 0, bytes);
+                // Read may return fewer bytes than were buffered; only those are handed on.
+                if (read < bytes) Array.Resize(ref buffer, read);
 
                 string hexString = ByteArrayToHexString(buffer);
 

@@ -195,6 +195,8 @@ public class EditingTests
         Assert.Equal(2, dsp.Next()![6]);
         Assert.Equal(new[] { 0, -1, 5 }, Repo.OutputGroups.Take(3));
         Assert.Equal("Notice", ChannelMenuHelper.L("提示"));
+        // The menu asks with the short name; the English ID stored now still counts as used.
+        Assert.True(ChannelMenuHelper.IsOutputNameUsed("前左高", 5));
 
         ChannelMenuHelper.SetLocale("zh");
         Assert.Equal(new[] { "前左高", "Tweeter", "后右高" }, Repo.OutputNames.Take(3));

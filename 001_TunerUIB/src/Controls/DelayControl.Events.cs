@@ -115,18 +115,19 @@ public partial class DelayControl
     {
         // Unparsable text, such as an empty box or a lone dot that the input filter lets through,
         // is never sent on. The box is reset from the current Delay and no command runs.
-        if (!double.TryParse(box.Text, out _))
+        if (!double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
         {
             // バリデーション失敗：Delay の値から再計算
             box.Text = _msConv.Convert(Delay, typeof(string), null, null)?.ToString() ?? "0.00";
             return;
         }
 
+        bool stepPending = _stepTimer.IsEnabled;
         _stepTimer.Stop();
-        // Stopping the step timer first means a pending step commit cannot fire after this point.
-        // If the text equals the value captured on focus or after the last step, there is nothing
-        // to commit.
-        if (box.Text == _focusedOldValue) return;   // 変化なし → コマンド不要
+        // Stopping the step timer first means a pending step commit cannot fire after this point,
+        // so a step still pending is committed here instead. Otherwise, if the text equals the
+        // value captured on focus or after the last step, there is nothing to commit.
+        if (box.Text == _focusedOldValue && !stepPending) return;   // 変化なし → コマンド不要
 
         // ConvertBack で正確な int raw 値を取得
         var raw = _msConv.ConvertBack(box.Text, typeof(int), null, System.Globalization.CultureInfo.InvariantCulture);
@@ -135,6 +136,9 @@ public partial class DelayControl
         if (raw is int delay)
             Delay = delay;
 
+        // The committed text becomes the reference, so the LostFocus that follows Enter does not
+        // commit it again.
+        _focusedOldValue = box.Text;
         CommitCommand?.Execute(Index);
     }
 
@@ -146,9 +150,8 @@ public partial class DelayControl
         if (e.Key == Key.Return)
         {
             CommitMsTextBox((TextBox)sender);
-            // Enter commits first. Clearing focus afterwards fires LostFocus, which commits again,
-            // but _focusedOldValue is not updated by a commit. So if the typed text differs from
-            // the value at focus, CommitCommand can run twice.
+            // Enter commits first. Clearing focus afterwards fires LostFocus, which finds the
+            // committed text equal to _focusedOldValue and sends nothing more.
             Keyboard.ClearFocus();
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -59,9 +60,14 @@ public class VolumeControl : UserControl
     {
         var ctrl = (VolumeControl)d;
         // While the box has focus, an incoming value must not overwrite what the user is typing.
-        // LostFocus rewrites the text from Volume afterwards.
-        if (ctrl.InputText != null && !ctrl.InputText.IsFocused)
-            ctrl.InputText.Text = ((int)e.NewValue / 100.0).ToString("F2");
+        // Text that still shows the value it had at focus is not being typed, so it follows the
+        // new value, and LostFocus then keeps it.
+        if (ctrl.InputText != null && (!ctrl.InputText.IsFocused
+            || ctrl.InputText.Text == ctrl._focusedOldDb.ToString("F2", CultureInfo.InvariantCulture)))
+        {
+            ctrl._focusedOldDb = (int)e.NewValue / 100.0;
+            ctrl.InputText.Text = ((int)e.NewValue / 100.0).ToString("F2", CultureInfo.InvariantCulture);
+        }
     }
 
     public VolumeControl()
@@ -173,7 +179,7 @@ public class VolumeControl : UserControl
         // Volume holds hundredths of a dB, so -3.75 dB is stored as -375. The value is already
         // snapped to 0.25, so the cast only drops floating-point noise.
         int v = (int)(db * 100);
-        InputText.Text = db.ToString("F2");
+        InputText.Text = db.ToString("F2", CultureInfo.InvariantCulture);
         InputText.SelectAll();
         // Keeps LostFocus from resending a message for a value that was already committed here.
         _focusedOldDb = db;
@@ -213,18 +219,21 @@ public class VolumeControl : UserControl
 
     private void InputText_LostFocus(object sender, RoutedEventArgs e)
     {
-        if (double.TryParse(InputText.Text, out double val))
+        if (double.TryParse(InputText.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
         {
             val = Math.Max(MinDb, Math.Min(MaxDb, val));
             val = Math.Round(val / StepDb) * StepDb;  // snap to grid
             // Stops a pending debounced commit. This handler already holds the final value, and
-            // the timer would otherwise commit _pendingDb, which may be stale.
+            // the timer would otherwise commit _pendingDb, which may be stale. A step still
+            // pending has not been sent yet, so it counts as a change here.
+            bool stepPending = _stepTimer.IsEnabled;
             _stepTimer.Stop();
             // The 0.001 tolerance absorbs floating-point error in the comparison. When the value
-            // is unchanged, Volume and VolumeSet are still refreshed, but no message goes out.
-            bool changed = Math.Abs(val - _focusedOldDb) > 0.001;
+            // is unchanged and no step is pending, Volume and VolumeSet are still refreshed, but
+            // no message goes out.
+            bool changed = stepPending || Math.Abs(val - _focusedOldDb) > 0.001;
             int v = (int)(val * 100);
-            InputText.Text = val.ToString("F2");
+            InputText.Text = val.ToString("F2", CultureInfo.InvariantCulture);
             Volume = v;
             VolumeSet?.Invoke(Channel, v);
             if (changed)
@@ -232,7 +241,7 @@ public class VolumeControl : UserControl
         }
         else
         {
-            InputText.Text = GetDb().ToString("F2");
+            InputText.Text = GetDb().ToString("F2", CultureInfo.InvariantCulture);
         }
     }
 
@@ -261,7 +270,7 @@ public class VolumeControl : UserControl
                 break;
             case Key.Return:
                 // Text that does not parse is left as it is and is corrected on LostFocus.
-                if (double.TryParse(InputText.Text, out double val))
+                if (double.TryParse(InputText.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                     SetDb(val);
                 e.Handled = true;
                 break;

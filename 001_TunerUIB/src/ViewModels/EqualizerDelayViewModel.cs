@@ -328,4 +328,14 @@ internal class EqualizerDelayViewModel : ObservableObject
     {
         Tuner.Core.Repository.Instance.PropertyChanged -= _repoHandler;
     }
+
+    /// <summary>
+    /// Hooks the repository handler again when the view is shown after Dispose; unhooking first
+    /// keeps it from being attached twice.
+    /// </summary>
+    public void Resume()
+    {
+        Tuner.Core.Repository.Instance.PropertyChanged -= _repoHandler;
+        Tuner.Core.Repository.Instance.PropertyChanged += _repoHandler;
+    }
 }

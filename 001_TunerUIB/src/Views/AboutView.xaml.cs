@@ -51,6 +51,15 @@ namespace Tuner.UI.B.Views
                 }
             };
             Loaded += (s, e) => RefreshOnVisible();
+            // A page shown again attaches what Unloaded detached; detaching first keeps the first
+            // Loaded from attaching twice.
+            Loaded += (s, e) =>
+            {
+                ChannelMenuHelper.LocaleChanged -= OnLocaleChanged_About;
+                ChannelMenuHelper.LocaleChanged += OnLocaleChanged_About;
+                Repository.Instance.PropertyChanged -= _repoPropertyChangedHandler;
+                Repository.Instance.PropertyChanged += _repoPropertyChangedHandler;
+            };
             // The handler is kept in a field so the same delegate instance can be removed in
             // Unloaded.
             _repoPropertyChangedHandler = (s, e) =>

@@ -320,6 +320,10 @@ namespace Tuner.UI.B.Views
         internal static bool IsOutputNameUsed(string name, int selfIndex)
         {
             var idx = Repository.Instance.OutputNames.IndexOf(name);
+            // Under English, SetLocale stores outputs by their English ID, so that form is looked
+            // up too.
+            if (idx < 0 && _reverseNameMap.TryGetValue(name, out var key) && EnglishNameMap.TryGetValue(key, out var en))
+                idx = Repository.Instance.OutputNames.IndexOf(en);
             return idx >= 0 && idx != selfIndex;
         }
 

@@ -30,6 +30,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
     bool _initialized;
     readonly DispatcherTimer _stepTimer;
     Action? _pendingStepAction;
+    TextBox? _pendingStepBox;
     readonly DispatcherTimer _filterDragTimer;
     /// <summary>
     /// -1 means no curve drag value is waiting to be sent; real frequencies are always at least 20.
@@ -58,6 +59,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
     static Binding? _curveFreqCommandBinding;
     Action<int>? _curveHpFreqChangingCallback;
     Action<int>? _curveLpFreqChangingCallback;
+    System.ComponentModel.PropertyChangedEventHandler? _repoHandler;
 
     public EqualizerDelayView()
     {
@@ -88,7 +90,22 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
             ChannelMenuHelper.CrossOverChanged -= OnCrossOverChanged;
             ChannelMenuHelper.OutputGroupsChanged -= OnOutputGroupsChanged;
             _filterDragTimer.Stop();
+            Repository.Instance.PropertyChanged -= _repoHandler;
             Vm?.Dispose();
+        };
+        // A view shown again attaches what Unloaded detached; detaching first keeps the first
+        // Loaded from attaching twice.
+        Loaded += (_, _) =>
+        {
+            ChannelMenuHelper.LocaleChanged -= OnLocaleChanged_EQ;
+            ChannelMenuHelper.LocaleChanged += OnLocaleChanged_EQ;
+            ChannelMenuHelper.CrossOverChanged -= OnCrossOverChanged;
+            ChannelMenuHelper.CrossOverChanged += OnCrossOverChanged;
+            ChannelMenuHelper.OutputGroupsChanged -= OnOutputGroupsChanged;
+            ChannelMenuHelper.OutputGroupsChanged += OnOutputGroupsChanged;
+            Repository.Instance.PropertyChanged -= _repoHandler;
+            Repository.Instance.PropertyChanged += _repoHandler;
+            Vm?.Resume();
         };
         // Loaded can fire more than once, and PreInit may already have run DoInit, so the flag
         // keeps row building and event wiring to a single pass.
@@ -112,8 +129,8 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         });
 
         // Repository.Instance is shared and can raise this off the UI thread, hence the Dispatcher
-        // hop before touching the combo boxes.
-        Repository.Instance.PropertyChanged += (s, e) =>
+        // hop before touching the combo boxes. The handler is kept so Unloaded can detach it.
+        Repository.Instance.PropertyChanged += _repoHandler = (s, e) =>
         {
             if (e.PropertyName == nameof(Repository.FilterTypeEnabled))
                 Dispatcher.Invoke(() =>
@@ -371,7 +388,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
             _focusedOldValue = box.Text;
             box.SelectAll();
             var idx = (int)box.Tag;
-            ScheduleStep(() => Vm?.SetGain(idx, gain));
+            ScheduleStep(() => Vm?.SetGain(idx, gain), box);
         }
         else if (parent == FreqGrid)
         {
@@ -382,7 +399,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
             _focusedOldValue = box.Text;
             box.SelectAll();
             var idx = (int)box.Tag;
-            ScheduleStep(() => Vm?.SetFrequency(idx, f));
+            ScheduleStep(() => Vm?.SetFrequency(idx, f), box);
         }
         else if (parent == QGrid)
         {
@@ -395,18 +412,31 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
             _focusedOldValue = box.Text;
             box.SelectAll();
             var idx = (int)box.Tag;
-            ScheduleStep(() => Vm?.SetQValue(idx, q));
+            ScheduleStep(() => Vm?.SetQValue(idx, q), box);
         }
     }
 
     /// <summary>
-    /// Replaces any earlier pending step, so only the newest action runs when the timer fires.
+    /// Replaces an earlier pending step of the same box, so only the newest action runs when the
+    /// timer fires. A step still pending for another box is sent first.
     /// </summary>
-    void ScheduleStep(Action action)
+    void ScheduleStep(Action action, TextBox box)
     {
+        if (box != _pendingStepBox) FlushStep();
+        _pendingStepBox = box;
         _pendingStepAction = action;
         _stepTimer.Stop();
         _stepTimer.Start();
+    }
+
+    /// <summary>
+    /// Runs a pending step now, so a commit neither drops it nor lets it fire afterwards.
+    /// </summary>
+    void FlushStep()
+    {
+        _stepTimer.Stop();
+        _pendingStepAction?.Invoke();
+        _pendingStepAction = null;
     }
 
     /// <summary>
@@ -422,8 +452,8 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         var gain = (int)Math.Round(val * 100);
         var snapped = (gain / 100.0).ToString("F2");
         box.Text = snapped;
-        // Cancels a deferred step so it cannot fire after this commit.
-        _stepTimer.Stop();
+        // Sends a deferred step now, so it is not lost and cannot fire after this commit.
+        FlushStep();
         if (snapped != _focusedOldValue)
         {
             _focusedOldValue = snapped;
@@ -439,7 +469,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         val = Math.Max(20, Math.Min(20000, val));
         var snapped = val.ToString();
         box.Text = snapped;
-        _stepTimer.Stop();
+        FlushStep();
         if (snapped != _focusedOldValue)
         {
             _focusedOldValue = snapped;
@@ -456,7 +486,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         var q = (int)Math.Round(val * 10);
         var snapped = (q / 10.0).ToString("F1");
         box.Text = snapped;
-        _stepTimer.Stop();
+        FlushStep();
         if (snapped != _focusedOldValue)
         {
             _focusedOldValue = snapped;
@@ -475,7 +505,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         val = Math.Max(20, Math.Min(20000, val));
         var snapped = val.ToString();
         HighFrequency.Text = snapped;
-        _stepTimer.Stop();
+        FlushStep();
         if (snapped != _focusedOldValue)
         {
             _focusedOldValue = snapped;
@@ -490,7 +520,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         val = Math.Max(20, Math.Min(20000, val));
         var snapped = val.ToString();
         LowFrequency.Text = snapped;
-        _stepTimer.Stop();
+        FlushStep();
         if (snapped != _focusedOldValue)
         {
             _focusedOldValue = snapped;
@@ -554,7 +584,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         _focusedOldValue = box.Text;
         box.SelectAll();
         // val is captured after clamping, so the deferred write sends the value shown in the box.
-        ScheduleStep(isHigh ? () => Vm?.SetHighFrequency(val) : () => Vm?.SetLowFrequency(val));
+        ScheduleStep(isHigh ? () => Vm?.SetHighFrequency(val) : () => Vm?.SetLowFrequency(val), box);
     }
 
     /// <summary>

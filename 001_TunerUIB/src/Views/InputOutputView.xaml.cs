@@ -72,6 +72,15 @@ namespace Tuner.UI.B.Views
                 Repository.Instance.PropertyChanged -= OnRepoPropertyChanged;
                 _stepTimer?.Stop();
             };
+            // A view shown again attaches what Unloaded detached; detaching first keeps the first
+            // Loaded from attaching twice.
+            Loaded += (_, __) =>
+            {
+                ChannelMenuHelper.LocaleChanged -= OnLocaleChanged;
+                ChannelMenuHelper.LocaleChanged += OnLocaleChanged;
+                Repository.Instance.PropertyChanged -= OnRepoPropertyChanged;
+                Repository.Instance.PropertyChanged += OnRepoPropertyChanged;
+            };
         }
 
         private void OnRepoPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -716,7 +725,13 @@ namespace Tuner.UI.B.Views
             // debounced one.
             _toggles[rowIndex, output].IsChecked = newVal > 0;
 
-            // Debounce: delay hardware message so we don't spam on rapid scrolling
+            // Debounce: delay hardware message so we don't spam on rapid scrolling. Another cell
+            // still pending is sent first, so its change is not lost.
+            if (_pendingStepRow >= 0 && (_pendingStepRow != rowIndex || _pendingStepOutput != output))
+            {
+                var (_, pendingType, pendingInput) = InputRows[_pendingStepRow];
+                Messenger.SendRouteMessage(pendingType, pendingInput, _pendingStepOutput);
+            }
             _pendingStepRow    = rowIndex;
             _pendingStepOutput = output;
             if (_stepTimer == null)

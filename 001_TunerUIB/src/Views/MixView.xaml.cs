@@ -116,6 +116,14 @@ namespace Tuner.UI.B.Views
                 if (Window.GetWindow(this) == null)
                     Repository.Instance.PropertyChanged -= OnRepoPropertyChanged;
             };
+            // A view shown again attaches the handler once more, detaching first so the first
+            // Loaded does not attach it twice, and rereads the slots and levels it may have missed.
+            Loaded += (_, __) =>
+            {
+                Repository.Instance.PropertyChanged -= OnRepoPropertyChanged;
+                Repository.Instance.PropertyChanged += OnRepoPropertyChanged;
+                RefreshData();
+            };
         }
 
         internal static event Action<string> ToastRequested;
@@ -572,6 +580,16 @@ namespace Tuner.UI.B.Views
             var ch = (Tuple<int, int>)box.Tag;
             int input = ch.Item1, output = ch.Item2;
 
+            // Another cell still pending is sent first, and its slot released if that was its
+            // last route, so its change is not lost.
+            if (_pendingStepInput >= 0 && (_pendingStepInput != input || _pendingStepOutput != output)
+                && _inputToSlot.TryGetValue(_pendingStepInput, out int pendingSlot))
+            {
+                Messenger.SendRouteMessage(3, pendingSlot, _pendingStepOutput);
+                TryFreeSlot(_pendingStepInput);
+                _pendingStepInput = -1;
+            }
+
             if (!_inputToSlot.TryGetValue(input, out int slot))
             {
                 if (step <= 0) return;
@@ -602,8 +620,8 @@ namespace Tuner.UI.B.Views
             tb.Checked += Toggle_Changed;
             tb.Unchecked += Toggle_Changed;
 
-            // Only the latest stepped cell is remembered, so if the user steps another cell within
-            // 150 ms the earlier cell's change is not sent by this timer.
+            // Only the latest stepped cell is remembered; a step on another cell sends this one
+            // first (above).
             _pendingStepInput = input;
             _pendingStepOutput = output;
             if (_stepTimer == null)
@@ -619,6 +637,9 @@ namespace Tuner.UI.B.Views
                     if (_pendingStepInput >= 0 && _inputToSlot.TryGetValue(_pendingStepInput, out int s))
                     {
                         Messenger.SendRouteMessage(3, s, _pendingStepOutput);
+                        // A step down to zero on the input's last route releases its slot, as
+                        // switching it off or typing zero does.
+                        TryFreeSlot(_pendingStepInput);
                         _pendingStepInput = -1;
                     }
                 };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -124,6 +125,11 @@ namespace Tuner.Core.Controls
         private bool _gridBuilt;
         private bool _isDragging;
         private DispatcherOperation _pendingRedraw;
+        /// <summary>
+        /// Incremented by each curve computation; a background result is shown only if no newer
+        /// one was started meanwhile.
+        /// </summary>
+        private int _curveVersion;
         private Thumb _hpThumb, _lpThumb;
         private Line _hpDragLine, _lpDragLine;
         private bool _isDraggingHp, _isDraggingLp;
@@ -211,9 +217,10 @@ namespace Tuner.Core.Controls
 
         private void PositionOverlayImage()
         {
-            // The watermark image fills half the plot in each dimension and is centered in it.
-            var imgW = PlotW / 2;
-            var imgH = PlotH / 2;
+            // The watermark image fills half the plot in each dimension and is centered in it. A
+            // control smaller than its padding has a negative plot size, so the image gets 0.
+            var imgW = Math.Max(0, PlotW / 2);
+            var imgH = Math.Max(0, PlotH / 2);
             _overlayImage.Width = imgW;
             _overlayImage.Height = imgH;
             Canvas.SetLeft(_overlayImage, PadL + (PlotW - imgW) / 2);
@@ -302,10 +309,10 @@ namespace Tuner.Core.Controls
 
         private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // After any change to the collection, the handler is attached again to every current
-            // band. A band that was already subscribed gets a second handler, which only causes
-            // extra calls to DeferRedraw, and those are merged anyway.
-            SubscribeBands(null, Bands);
+            // After any change to the collection, removed bands lose the handler, and every current
+            // band is detached before it is attached again, so each keeps exactly one.
+            SubscribeBands(e.OldItems?.OfType<Band>().ToList(), null);
+            SubscribeBands(Bands, Bands);
             DeferRebuildAndRedraw();
         }
 
@@ -509,6 +516,8 @@ namespace Tuner.Core.Controls
             // result is posted back.
             if (_isDragging)
             {
+                // A background result still on its way is older than this one and is dropped.
+                _curveVersion++;
                 // One sample per horizontal pixel of the plot, with at least 2 points so the
                 // polyline is never degenerate. For example, a 400-pixel-wide control gives PlotW
                 // = 400 - 30 - 10 = 360 samples.
@@ -549,6 +558,7 @@ namespace Tuner.Core.Controls
             int hpType = HighPassType, lpType = LowPassType;
             var plotW = w - PadL - PadR;
             var plotH = h2 - PadT - PadB;
+            int version = ++_curveVersion;
 
             System.Threading.Tasks.Task.Run(() =>
             {
@@ -571,7 +581,7 @@ namespace Tuner.Core.Controls
                 var pc = new PointCollection(pts);
                 pc.Freeze();
                 Dispatcher.BeginInvoke(DispatcherPriority.Render,
-                    new Action(() => _curveLine.Points = pc));
+                    new Action(() => { if (version == _curveVersion) _curveLine.Points = pc; }));
             });
         }
 
@@ -600,13 +610,12 @@ namespace Tuner.Core.Controls
                 // idx is copied per iteration so each DragStarted lambda captures its own band
                 // index, rather than the loop variable's final value.
                 int idx = i;
-                if (_thumbTemplates == null)
+                if (_thumbTemplates == null || _thumbTemplates.Length < Bands.Count)
                 {
-                    // A fixed set of 36 numbered templates is built once and shared; thumbs index
-                    // it by band position, so a band list with more than 36 entries would index
-                    // past the end. Setting the templates to null forces a rebuild with new
-                    // colors.
-                    _thumbTemplates = BuildThumbTemplates(36);
+                    // A set of numbered templates, 36 or one per band if there are more, is built
+                    // once and shared; thumbs index it by band position. Setting the templates to
+                    // null forces a rebuild with new colors.
+                    _thumbTemplates = BuildThumbTemplates(Math.Max(36, Bands.Count));
                 }
 
                 var thumb = new Thumb { Width = 12, Height = 12, Template = _thumbTemplates[i], Cursor = Cursors.Hand };

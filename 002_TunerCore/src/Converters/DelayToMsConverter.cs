@@ -10,7 +10,7 @@ namespace Tuner.Core.Converters
         public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
             if (value is int delay)
-                return string.Format("{0:F2}", delay * 0.02);
+                return string.Format(CultureInfo.InvariantCulture, "{0:F2}", delay * 0.02);
 
             return "";
         }

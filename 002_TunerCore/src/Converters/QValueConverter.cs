@@ -22,8 +22,9 @@ namespace Tuner.Core.Converters
         {
             if (value is int q)
             {
-                // For example, 25 is shown as "2.5". Formatting uses the current thread culture.
-                return (q / 10.0).ToString("F1");
+                // For example, 25 is shown as "2.5". Formatting uses the invariant culture, the same
+                // one ConvertBack parses with.
+                return (q / 10.0).ToString("F1", CultureInfo.InvariantCulture);
             }
 
             return "0.0";
