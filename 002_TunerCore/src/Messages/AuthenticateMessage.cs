@@ -23,7 +23,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // Setting Code here means any value assigned before encoding is overwritten.
-            Code = 240;
+            Code = MessageCode.AUTHENTICATE;
 
             var payload = new List<byte>();
             payload.Add(HandshakeCode);

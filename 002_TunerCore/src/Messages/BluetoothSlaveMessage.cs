@@ -14,7 +14,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // Single-byte payload; the value is sent as is with no range check.
-            Code = 0xF5;
+            Code = MessageCode.BLUETOOTH_SLAVE;
 
             return Pack([Slave]);
         }

@@ -16,7 +16,7 @@ namespace Tuner.Core.Messages
 
         public override byte[] Encode()
         {
-            Code = 81;
+            Code = MessageCode.CROSS_OVER;
             // Payload is channel, high frequency big-endian, high slope, low frequency big-endian,
             // low slope; frequencies above 65535 or slopes above 255 lose their upper bits.
             return Pack(new byte[] {

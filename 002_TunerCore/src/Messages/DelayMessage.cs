@@ -20,7 +20,7 @@ namespace Tuner.Core.Messages
         {
             // Channel selects the code directly, for example channel 3 gives 0x23. Channels of 16
             // or more move into the 0x30 range used by PhaseMessage.
-            Code = 0x20 + Channel;
+            Code = MessageCode.DELAY_FRONT_LEFT + Channel;
 
             // Delay goes out as two big-endian bytes.
             return Pack(BigEndian.FromInt16(Delay));

@@ -38,7 +38,7 @@ namespace Tuner.Core.Messages
         {
             // The same code 0x01 serves both for decoding a frame and for sending a request, so
             // Mode is the only content.
-            Code = 0x01;
+            Code = MessageCode.EFFECT;
 
             return Pack([Mode]);
         }

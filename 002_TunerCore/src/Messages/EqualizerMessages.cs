@@ -12,7 +12,7 @@ namespace Tuner.Core.Messages
         {
             // Opcode carries the channel, so the channel must stay small enough that 0x40 plus it
             // does not reach another message's code.
-            Code = 0x40 + Channel;
+            Code = MessageCode.EQUALIZER_FRONT_LEFT + Channel;
             Equalizer equalizer = Repository.Instance.ActiveEffect!.Equalizers[Channel];
             var data = new List<byte>();
 
@@ -58,7 +58,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // The channel is added to 0x80 to form the opcode, as the gain message does with 0x40.
-            Code = 0x80 + Channel;
+            Code = MessageCode.EQUALIZER_FREQUENCY_FRONT_LEFT + Channel;
             Equalizer equalizer = Repository.Instance.ActiveEffect!.Equalizers[Channel];
             var data = new List<byte>();
 
@@ -97,7 +97,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // The channel is added to 0x70 to form the opcode.
-            Code = 0x70 + Channel;
+            Code = MessageCode.EQUALIZER_Q_VALUE_FRONT_LEFT + Channel;
             Equalizer equalizer = Repository.Instance.ActiveEffect!.Equalizers[Channel];
             var data = new List<byte>();
 

@@ -17,7 +17,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // Payload is always five bytes; fields that a factory does not set go out as zero.
-            Code = 0xE4;
+            Code = MessageCode.EXTENDED;
             return Pack(new byte[] { Type, Dat0, Dat1, Dat2, Dat3 });
         }
 

@@ -14,7 +14,7 @@ namespace Tuner.Core.Messages
         {
             // Sets one band's frequency, unlike the equalizer frequency message, which sends all
             // 36 bands.
-            Code = 0xE2;
+            Code = MessageCode.EQUALIZER_FREQUENCY;
             // Payload is channel, band index and the big-endian 16-bit frequency.
             return Pack(new byte[] {
                 (byte)Channel, (byte)Index,

@@ -14,7 +14,7 @@ namespace Tuner.Core.Messages
         {
             // Sets the gain of a single band, and the gain goes out as the raw value, not divided
             // by 25.
-            Code = 0xE0;
+            Code = MessageCode.EQUALIZER_GAIN;
             // A negative gain is sent in 16-bit two's complement, high byte first.
             return Pack(new byte[] {
                 (byte)Channel, (byte)Index,

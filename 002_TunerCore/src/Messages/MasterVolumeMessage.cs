@@ -19,7 +19,7 @@ namespace Tuner.Core.Messages
         /// <inheritdoc/>
         public override byte[] Encode()
         {
-            Code = 0x07;
+            Code = MessageCode.MASTER_VOLUME;
 
             // A one-byte payload, so the volume is limited to 0–255 by its type.
             return Pack(new byte[] {MasterVolume});

@@ -10,7 +10,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // Always six slots are sent, whatever the size of the map.
-            Code = 0xF8;
+            Code = MessageCode.FREQUENCY_MIX_2;
             ObservableCollection<int> mixMap = Repository.Instance.ActiveEffect!.MixMap;
             var data = new List<byte>();
             for (int i = 0; i < 6; i++)

@@ -13,7 +13,7 @@ namespace Tuner.Core.Messages
         /// <inheritdoc/>
         public override byte[] Encode()
         {
-            Code = 0x03;
+            Code = MessageCode.MUTE;
 
             // The mute state is read from the shared repository when encoding, not stored here,
             // and Channel must be a valid index into Mutes.

@@ -11,7 +11,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // The mask byte has enable bits in bits 0 to 2 and standby bits in bits 3 to 5.
-            Code = 0x0E;
+            Code = MessageCode.NOISE;
             ObservableCollection<NoiseGate> noises = Repository.Instance.ActiveEffect!.Noises;
 
             int mask = 0;

@@ -14,7 +14,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // Payload is the opcode byte followed by the value as a big-endian 16-bit number.
-            Code = 0xE3;
+            Code = MessageCode.PANORAMIC;
             var payload = new List<byte>();
             payload.Add(Opcode);
             payload.AddRange(BigEndian.FromInt16(Value));

@@ -13,7 +13,7 @@ namespace Tuner.Core.Messages
         /// <inheritdoc/>
         public override byte[] Encode()
         {
-            Code = 0xF1;
+            Code = MessageCode.PASSWORD;
 
             var payload = new byte[4];
 

@@ -20,7 +20,7 @@ namespace Tuner.Core.Messages
         {
             // Code is 0x30 plus the channel, for example channel 2 gives 0x32. Only the low byte
             // of Phase is sent.
-            Code = 0x30 + Channel;
+            Code = MessageCode.PHASE_FRONT_LEFT + Channel;
 
             var payload = new byte[1];
 

@@ -13,7 +13,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // Sets the Q of a single band as one byte, which wraps above 255.
-            Code = 0xE1;
+            Code = MessageCode.EQUALIZER_Q_VALUE;
             return Pack(new byte[] {
                 (byte)Channel, (byte)Index,
                 (byte)QValue

@@ -26,7 +26,7 @@ namespace Tuner.Core.Messages
         /// <inheritdoc/>
         public override byte[] Encode()
         {
-            Code = 0xF4;
+            Code = MessageCode.RENAME;
 
             var repository = Repository.Instance;
             // A null Name falls back to the stored name for the type: 0 means input, 1 means

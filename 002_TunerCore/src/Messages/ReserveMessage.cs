@@ -21,7 +21,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // Index 0 maps to 0xFA, 1 to 0xFB, and any other value, including negatives, to 0xFC.
-            Code = Index == 0 ? 0xFA : (Index == 1 ? 0xFB : 0xFC);
+            Code = Index == 0 ? MessageCode.RESERVE_1 : (Index == 1 ? MessageCode.RESERVE_2 : MessageCode.RESERVE_3);
 
             return Pack([(byte)Value]);
         }

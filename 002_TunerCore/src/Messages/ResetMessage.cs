@@ -7,7 +7,7 @@ namespace Tuner.Core.Messages
     {
         public override byte[] Encode()
         {
-            Code = 0x0f;
+            Code = MessageCode.RESET;
 
             // A single zero byte is sent as the payload for code 0x0F.
             return Pack(new byte[1]);

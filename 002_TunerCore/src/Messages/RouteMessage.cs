@@ -16,7 +16,7 @@ namespace Tuner.Core.Messages
 
         public override byte[] Encode()
         {
-            Code = 0x0D;
+            Code = MessageCode.MIX;
             byte inputType, inputIndex;
             // Type 3 goes out as type 2 with the input index offset by 2, so type 3 input 0 is
             // sent as type 2 index 2.

@@ -11,7 +11,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // Payload is a single mode byte.
-            Code = 0xF3;
+            Code = MessageCode.SAVE;
             var payload = new List<byte>();
             payload.Add(Mode);
             return Pack(payload.ToArray());

@@ -26,7 +26,7 @@ namespace Tuner.Core.Messages
         public override byte[] Encode()
         {
             // The same code 0x05 is used both to send a source selection and in the decoded reply.
-            Code = 0x05;
+            Code = MessageCode.SOURCE;
             return Pack(new byte[] { Source });
         }
 

@@ -14,7 +14,7 @@ namespace Tuner.Core.Messages
 
         public override byte[] Encode()
         {
-            Code = 0xF7;
+            Code = MessageCode.REQUEST;
             var payload = new List<byte>();
             payload.Add(HandshakeCode);
             // The year is sent as two big-endian bytes, so 2025 becomes 07 E9.

@@ -14,7 +14,7 @@ namespace Tuner.Core.Messages2
         public ImportMessage(int index)
         {
             Index = index;
-            Code = 0x02;
+            Code = MessageCodeV2.IMPORT;
         }
 
         public override byte[] Encode()
@@ -42,7 +42,7 @@ namespace Tuner.Core.Messages2
             int length = payload.Length + 1;
             // The header is 0xFA, the big-endian length, then a header checksum equal to the low
             // byte of the sum of those three bytes; for length 300 that is FA 01 2C 27.
-            var res = new List<byte> { (byte)0xFA, (byte)(length >> 8), (byte)(length & 0xFF), (byte)((0xFA + (length >> 8) + (length & 0xFF)) & 0xFF) };
+            var res = new List<byte> { Header, (byte)(length >> 8), (byte)(length & 0xFF), (byte)((Header + (length >> 8) + (length & 0xFF)) & 0xFF) };
             res.AddRange(payload);
             res.Add(Core.Messages.Message.CalculateChecksum(payload));
             return res.ToArray();
