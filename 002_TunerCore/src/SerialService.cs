@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Management;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows; // for Application.Current dispatch
 
@@ -67,8 +66,6 @@ namespace Tuner.Core
         /// </summary>
         private static void ProcessValidFrame(string frameId, byte[] frame)
         {
-            string hex = BitConverter.ToString(frame).Replace("-", " ");
-
             // 查找并调用处理器
             if (_handlers.TryGetValue(frameId, out var handler))
             {
@@ -335,14 +332,6 @@ namespace Tuner.Core
             catch { }
         }
 
-        private static string ByteArrayToHexString(byte[] data)
-        {
-            var sb = new StringBuilder(data.Length * 3);
-            foreach (var b in data)
-                sb.Append(b.ToString("X2") + " ");
-            return sb.ToString();
-        }
-
         private static void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             try
@@ -359,8 +348,6 @@ namespace Tuner.Core
                 // Read may return fewer bytes than were buffered; only those are handed on.
                 if (read < bytes) Array.Resize(ref buffer, read);
 
-                string hexString = ByteArrayToHexString(buffer);
-
                 // 交给解析器处理
                 _parser.PushData(buffer);
             }
@@ -375,8 +362,6 @@ namespace Tuner.Core
         public static void Send(byte[] frame)
         {
             if (frame == null || frame.Length == 0) return;
-
-            string hex = BitConverter.ToString(frame).Replace("-", " ");
 
             // The lock is held through every chunk and pause, so frames from different threads
             // don't interleave and the port can't close mid-frame.

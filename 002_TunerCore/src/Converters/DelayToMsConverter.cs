@@ -18,8 +18,8 @@ namespace Tuner.Core.Converters
         public object ConvertBack(object value, Type targetType, object? parameter, CultureInfo culture)
         {
             if (value is string str
-                && double.TryParse(str, System.Globalization.NumberStyles.Float,
-                             System.Globalization.CultureInfo.InvariantCulture, out double ms))
+                && double.TryParse(str, NumberStyles.Float,
+                             CultureInfo.InvariantCulture, out double ms))
             {
                 // The input is clamped to 0–20 ms, which is 0–1000 units, the same range the
                 // loader allows.

@@ -9,14 +9,12 @@ namespace Tuner.Core.Converters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Any positive value is true; zero, negatives and non-int values are false.
-            var flag = value is int intValue && intValue > 0;
-            return flag;
+            return value is int intValue && intValue > 0;
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var flag = value is bool boolValue && boolValue;
             // True maps back to exactly 1.
-            return flag ? 1 : 0;
+            return value is bool boolValue && boolValue ? 1 : 0;
         }
     }
 }

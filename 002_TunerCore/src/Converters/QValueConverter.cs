@@ -43,8 +43,8 @@ namespace Tuner.Core.Converters
             // Parsing uses the invariant culture, so the decimal separator must be '.'. Text that
             // fails to parse gives 0.
             if (value is string str
-                && double.TryParse(str, System.Globalization.NumberStyles.Any,
-                             System.Globalization.CultureInfo.InvariantCulture, out double d))
+                && double.TryParse(str, NumberStyles.Any,
+                             CultureInfo.InvariantCulture, out double d))
             {
                 // For example, "0.25" becomes 3, because midpoints round away from zero.
                 return (int)Math.Round(d * 10, MidpointRounding.AwayFromZero);

@@ -10,14 +10,12 @@ namespace Tuner.Core.Converters
         public object Convert(object value, Type targetType, object? parameter, CultureInfo culture)
         {
             // True only at -2000, the lowest volume the loader allows.
-            var flag = value is int intValue && intValue == -2000;
-            return flag;
+            return value is int intValue && intValue == -2000;
         }
         public object ConvertBack(object value, Type targetType, object? parameter, CultureInfo culture)
         {
-            var flag = value is bool boolValue && boolValue;
             // Unchecking sets the volume to 0, not to its previous value.
-            return flag ? -2000 : 0;
+            return value is bool boolValue && boolValue ? -2000 : 0;
         }
     }
 }

@@ -2,7 +2,6 @@ namespace Tuner.Core.Messages
 {
     using System.Collections.Generic;
     using Tuner.Core.Models;
-    using Tuner.Core.Messages;
 
     internal class EqualizerGainMessage : Message
     {

@@ -1,7 +1,5 @@
 namespace Tuner.Core.Messages
 {
-    using Tuner.Core.Messages;
-
     internal class ExtendedMessage : Message
     {
         public byte Type { get; set; }

@@ -3,7 +3,6 @@ namespace Tuner.Core.Messages
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Linq;
-    using Tuner.Core.Messages;
 
     internal class MixMaskMessage : Message
     {

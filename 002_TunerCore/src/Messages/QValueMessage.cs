@@ -1,7 +1,5 @@
 namespace Tuner.Core.Messages
 {
-    using Tuner.Core.Messages;
-
     internal class QValueMessage : Message
     {
         public int Channel { get; set; }

@@ -1,7 +1,5 @@
 namespace Tuner.Core.Messages
 {
-    using Tuner.Core.Messages;
-
     internal class RouteMessage : Message
     {
         public int Type { get; set; }

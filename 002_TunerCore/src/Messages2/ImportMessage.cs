@@ -4,7 +4,6 @@ namespace Tuner.Core.Messages2
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Linq;
-    using Tuner.Core.Messages2;
     using Tuner.Core.Models;
 
     internal class ImportMessage : Message2
@@ -146,10 +145,10 @@ namespace Tuner.Core.Messages2
             b.Add((byte)e.MasterVolume);
 
             // Padding 0x00 x 4
-            b.Add((byte)0x00);
-            b.Add((byte)0x00);
-            b.Add((byte)0x00);
-            b.Add((byte)0x00);
+            b.Add(0x00);
+            b.Add(0x00);
+            b.Add(0x00);
+            b.Add(0x00);
 
             // High Routes grid
             for (int i = 0; i < 16; i++)
@@ -278,7 +277,7 @@ namespace Tuner.Core.Messages2
             Repository r = Repository.Instance;
             // Tag 6 marks the global block in the position that holds the effect index in a preset
             // slice.
-            b.Add((byte)6);
+            b.Add(6);
             b.Add((byte)r.Source);
             b.Add((byte)r.BluetoothSlave);
             b.Add((byte)r.ModeMask);

@@ -1,7 +1,6 @@
 namespace Tuner.Core.Messages3
 {
     using System;
-    using Tuner.Core.Messages3;
 
     public class HeartbeatMessage : Message3
     {

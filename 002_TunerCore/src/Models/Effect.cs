@@ -105,9 +105,7 @@ namespace Tuner.Core.Models
             // volumes would become 32.
             JsonSerializerSettings settings = new()
             {
-                ReferenceLoopHandling =
-                Newtonsoft.Json.ReferenceLoopHandling.
-                Ignore,
+                ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
                 ObjectCreationHandling = ObjectCreationHandling.Replace
             };
             // Reference loops are skipped during writing, so an object that refers back to itself

@@ -31,7 +31,6 @@ namespace Tuner.Core.Models
         /// </summary>
         public Route()
         {
-            ;
         }
 
         /// <summary>
