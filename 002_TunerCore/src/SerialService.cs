@@ -223,15 +223,15 @@ namespace Tuner.Core
                     try
                     {
                         var inst = (ManagementBaseObject)((ManagementBaseObject)e.NewEvent)["TargetInstance"];
-                        var pnpObj = inst?["PNPDeviceID"]?.ToString();
-                        if (string.IsNullOrEmpty(pnpObj)) return;
+                        var pnpId = inst?["PNPDeviceID"]?.ToString();
+                        if (string.IsNullOrEmpty(pnpId)) return;
 
                         // Filter by VID/PID
                         if (!IsTargetDevice(inst)) return;
 
                         // Both events pass the PNP device ID, not the port name, and are raised on
                         // the WMI thread.
-                        PortArrived?.Invoke(pnpObj);
+                        PortArrived?.Invoke(pnpId);
                         if (!IsConnected)
                         {
                             try { TryConnect(); } catch { }
@@ -249,8 +249,8 @@ namespace Tuner.Core
                     try
                     {
                         var inst = (ManagementBaseObject)((ManagementBaseObject)e.NewEvent)["TargetInstance"];
-                        var pnpObj = inst?["PNPDeviceID"]?.ToString();
-                        if (string.IsNullOrEmpty(pnpObj)) return;
+                        var pnpId = inst?["PNPDeviceID"]?.ToString();
+                        if (string.IsNullOrEmpty(pnpId)) return;
 
                         // Filter by VID/PID
                         if (!IsTargetDevice(inst)) return;
@@ -279,7 +279,7 @@ namespace Tuner.Core
                                 }));
                             }
                         }
-                        PortRemoved?.Invoke(pnpObj);
+                        PortRemoved?.Invoke(pnpId);
                     }
                     catch
                     {

@@ -30,11 +30,11 @@ internal class FilterTypeHandler : IFrameHandler
             {
                 for (var i = 0; i < 16; i++)
                 {
-                    var data2 = data[offset++];
+                    var types = data[offset++];
                     // The high nibble is the high-pass type and the low nibble is the low-pass
                     // type: 0x23 gives HighType 2 and LowType 3.
-                    effect.CrossOvers[i].HighType = (data2 >> 4) & 0x0f;
-                    effect.CrossOvers[i].LowType = data2 & 0x0f;
+                    effect.CrossOvers[i].HighType = (types >> 4) & 0x0f;
+                    effect.CrossOvers[i].LowType = types & 0x0f;
                 }
             }
             // The pages show the types only after a reload.

@@ -11,49 +11,49 @@ internal class LoadHandler : IFrameHandler
 {
     public void Handle(byte[] frame, Repository repo)
     {
-        var parameterMessage = LoadMessage.Decode(frame);
-        repo.ProtocolVersion = parameterMessage.ProtocolVersion;
-        repo.MixEnabled = parameterMessage.MixEnabled;
-        repo.BassEnabled = parameterMessage.BassEnabled;
-        repo.LinkEnabled = parameterMessage.LinkEnabled;
-        repo.SurroundEnabled = parameterMessage.SurroundEnabled;
-        repo.DBassEnabled = parameterMessage.DBassEnabled;
-        repo.FilterTypeEnabled = parameterMessage.FilterTypeEnabled;
-        repo.DeviceId = parameterMessage.DeviceId;
-        repo.ActivationDate = parameterMessage.ActivationDate;
-        repo.AreaCode = parameterMessage.AreaCode;
-        repo.LockCode = parameterMessage.LockCode;
-        repo.Mutes = new ObservableCollection<int>(parameterMessage.Mutes);
-        repo.Tests = new ObservableCollection<int>(parameterMessage.Tests);
-        repo.Masks = new ObservableCollection<int>(parameterMessage.Masks);
-        repo.EqTotal = parameterMessage.EqTotal;
-        repo.EqValidNumbers = new ObservableCollection<int>(parameterMessage.EqValidNumbers);
+        var loadMessage = LoadMessage.Decode(frame);
+        repo.ProtocolVersion = loadMessage.ProtocolVersion;
+        repo.MixEnabled = loadMessage.MixEnabled;
+        repo.BassEnabled = loadMessage.BassEnabled;
+        repo.LinkEnabled = loadMessage.LinkEnabled;
+        repo.SurroundEnabled = loadMessage.SurroundEnabled;
+        repo.DBassEnabled = loadMessage.DBassEnabled;
+        repo.FilterTypeEnabled = loadMessage.FilterTypeEnabled;
+        repo.DeviceId = loadMessage.DeviceId;
+        repo.ActivationDate = loadMessage.ActivationDate;
+        repo.AreaCode = loadMessage.AreaCode;
+        repo.LockCode = loadMessage.LockCode;
+        repo.Mutes = new ObservableCollection<int>(loadMessage.Mutes);
+        repo.Tests = new ObservableCollection<int>(loadMessage.Tests);
+        repo.Masks = new ObservableCollection<int>(loadMessage.Masks);
+        repo.EqTotal = loadMessage.EqTotal;
+        repo.EqValidNumbers = new ObservableCollection<int>(loadMessage.EqValidNumbers);
         // This replaces the Effects collection, so any references held to the old effects go
         // stale.
-        repo.Effects = new ObservableCollection<Core.Models.Effect>(parameterMessage.Effects);
-        repo.Source = parameterMessage.Source;
-        repo.BluetoothSlave = parameterMessage.BluetoothSlave;
-        repo.ModeMask = parameterMessage.ModeMask;
-        repo.UpdateNames(repo.InputNames, parameterMessage.InputNames);
-        repo.UpdateNames(repo.OutputNames, parameterMessage.OutputNames);
-        repo.UpdateNames(repo.EffectNames, parameterMessage.EffectNames);
-        repo.SoundFollowEnabled = parameterMessage.SoundFollowEnabled;
-        repo.SoundFollowInputEffects[0] = parameterMessage.SoundFollowDigit;
-        repo.SoundFollowInputEffects[1] = parameterMessage.SoundFollowHigh;
-        repo.SoundFollowInputEffects[2] = parameterMessage.SoundFollowLow;
-        repo.SoundFollowInputEffects[3] = parameterMessage.SoundFollowBluetooth;
-        repo.ReserveFlags = new ObservableCollection<bool>(parameterMessage.ReserveFlags);
+        repo.Effects = new ObservableCollection<Core.Models.Effect>(loadMessage.Effects);
+        repo.Source = loadMessage.Source;
+        repo.BluetoothSlave = loadMessage.BluetoothSlave;
+        repo.ModeMask = loadMessage.ModeMask;
+        repo.UpdateNames(repo.InputNames, loadMessage.InputNames);
+        repo.UpdateNames(repo.OutputNames, loadMessage.OutputNames);
+        repo.UpdateNames(repo.EffectNames, loadMessage.EffectNames);
+        repo.SoundFollowEnabled = loadMessage.SoundFollowEnabled;
+        repo.SoundFollowInputEffects[0] = loadMessage.SoundFollowDigit;
+        repo.SoundFollowInputEffects[1] = loadMessage.SoundFollowHigh;
+        repo.SoundFollowInputEffects[2] = loadMessage.SoundFollowLow;
+        repo.SoundFollowInputEffects[3] = loadMessage.SoundFollowBluetooth;
+        repo.ReserveFlags = new ObservableCollection<bool>(loadMessage.ReserveFlags);
 
         // SoundFollow 启用时，根据当前信号源自动选择对应的效果模式
-        var mode = parameterMessage.CurrentMode;
+        var mode = loadMessage.CurrentMode;
         // With SoundFollow on, the mode set for the source's input group overrides the reported
         // current mode. Sources outside every group keep CurrentMode.
-        if (parameterMessage.SoundFollowEnabled != 0)
+        if (loadMessage.SoundFollowEnabled != 0)
         {
             var followIndex = SourceToFollowIndex(repo.Source);
             if (followIndex >= 0)
             {
-                mode = GetFollowEffect(parameterMessage, followIndex);
+                mode = GetFollowEffect(loadMessage, followIndex);
             }
         }
 
@@ -62,7 +62,7 @@ internal class LoadHandler : IFrameHandler
         repo.ConnectionState = ConnectionState.Connected;
 
         // 环绕或 DBass 开启时，请求一次环绕/低音数据
-        if (parameterMessage.SurroundEnabled || parameterMessage.DBassEnabled)
+        if (loadMessage.SurroundEnabled || loadMessage.DBassEnabled)
         {
             // Surround and bass data is requested only after Effects has been replaced, so the
             // reply updates the new objects.
@@ -70,7 +70,7 @@ internal class LoadHandler : IFrameHandler
         }
 
         // Filter Type 开启时，请求数据
-        if (parameterMessage.FilterTypeEnabled)
+        if (loadMessage.FilterTypeEnabled)
         {
             Messenger.SendFilterTypeQueryMessage();
         }

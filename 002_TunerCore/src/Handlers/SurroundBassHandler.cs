@@ -13,33 +13,33 @@ internal class SurroundBassHandler : IFrameHandler
         // modes.
         for (var mode = 0; mode < 6; mode += 1)
         {
-            var newEffect = surroundBassMessage.Effects[mode].Panoramic;
-            var oldEffect = repo.Effects[mode].Panoramic;
-            oldEffect.Dbass.IsEnabled = newEffect.Dbass.IsEnabled;
-            oldEffect.Dbass.Ch1 = newEffect.Dbass.Ch1;
-            oldEffect.Dbass.Ch2 = newEffect.Dbass.Ch2;
-            oldEffect.Dbass.Center = newEffect.Dbass.Center;
-            oldEffect.Dbass.Strength = newEffect.Dbass.Strength;
-            oldEffect.Dbass.Limit = newEffect.Dbass.Limit;
-            oldEffect.Dbass.Lp = newEffect.Dbass.Lp;
-            oldEffect.Dbass.Hp = newEffect.Dbass.Hp;
-            oldEffect.Dbass.Harm = newEffect.Dbass.Harm;
-            oldEffect.Dbass.Mode = newEffect.Dbass.Mode;
-            oldEffect.Dbass.HarmState = newEffect.Dbass.HarmState;
+            var newPanoramic = surroundBassMessage.Effects[mode].Panoramic;
+            var oldPanoramic = repo.Effects[mode].Panoramic;
+            oldPanoramic.Dbass.IsEnabled = newPanoramic.Dbass.IsEnabled;
+            oldPanoramic.Dbass.Ch1 = newPanoramic.Dbass.Ch1;
+            oldPanoramic.Dbass.Ch2 = newPanoramic.Dbass.Ch2;
+            oldPanoramic.Dbass.Center = newPanoramic.Dbass.Center;
+            oldPanoramic.Dbass.Strength = newPanoramic.Dbass.Strength;
+            oldPanoramic.Dbass.Limit = newPanoramic.Dbass.Limit;
+            oldPanoramic.Dbass.Lp = newPanoramic.Dbass.Lp;
+            oldPanoramic.Dbass.Hp = newPanoramic.Dbass.Hp;
+            oldPanoramic.Dbass.Harm = newPanoramic.Dbass.Harm;
+            oldPanoramic.Dbass.Mode = newPanoramic.Dbass.Mode;
+            oldPanoramic.Dbass.HarmState = newPanoramic.Dbass.HarmState;
 
-            oldEffect.Surround.IsEnabled = newEffect.Surround.IsEnabled;
+            oldPanoramic.Surround.IsEnabled = newPanoramic.Surround.IsEnabled;
             for (var i = 0; i < 16; i++)
             {
-                oldEffect.Surround.Channels[i] = newEffect.Surround.Channels[i];
+                oldPanoramic.Surround.Channels[i] = newPanoramic.Surround.Channels[i];
             }
 
-            oldEffect.Surround.Input = newEffect.Surround.Input;
-            oldEffect.Surround.CenterOutput = newEffect.Surround.CenterOutput;
-            oldEffect.Surround.SurroundOutput = newEffect.Surround.SurroundOutput;
-            oldEffect.Surround.Effect = newEffect.Surround.Effect;
-            oldEffect.Surround.Strength = newEffect.Surround.Strength;
-            oldEffect.Surround.Gain = newEffect.Surround.Gain;
-            oldEffect.Surround.Mode = newEffect.Surround.Mode;
+            oldPanoramic.Surround.Input = newPanoramic.Surround.Input;
+            oldPanoramic.Surround.CenterOutput = newPanoramic.Surround.CenterOutput;
+            oldPanoramic.Surround.SurroundOutput = newPanoramic.Surround.SurroundOutput;
+            oldPanoramic.Surround.Effect = newPanoramic.Surround.Effect;
+            oldPanoramic.Surround.Strength = newPanoramic.Surround.Strength;
+            oldPanoramic.Surround.Gain = newPanoramic.Surround.Gain;
+            oldPanoramic.Surround.Mode = newPanoramic.Surround.Mode;
         }
     }
 }

@@ -25,11 +25,11 @@ namespace Tuner.Core.Messages2
             // global settings block with a tag of 6.
             if (Index < 6)
             {
-                BuildSlice1(payload, Index);
+                BuildPreset(payload, Index);
             }
             else
             {
-                BuildSlice2(payload);
+                BuildGlobalSettings(payload);
             }
 
             return PackMessage2(payload.ToArray());
@@ -47,7 +47,7 @@ namespace Tuner.Core.Messages2
             return res.ToArray();
         }
 
-        private static void BuildSlice1(List<byte> b, int idx)
+        private static void BuildPreset(List<byte> b, int idx)
         {
             Repository r = Repository.Instance;
             Effect e = r.Effects[idx];
@@ -272,7 +272,7 @@ namespace Tuner.Core.Messages2
             }
         }
 
-        private static void BuildSlice2(List<byte> b)
+        private static void BuildGlobalSettings(List<byte> b)
         {
             Repository r = Repository.Instance;
             // Tag 6 marks the global block in the position that holds the effect index in a preset
