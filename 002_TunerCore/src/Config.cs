@@ -76,7 +76,7 @@ namespace Tuner.Core
                 // Duplicate indices overwrite the same effect, and any mode whose index does not
                 // appear keeps its old values.
                 int modeIndex = bytes[idx++];
-                if (modeIndex >= 6) return false; 
+                if (modeIndex >= ModeCount) return false; 
                 var effect = repo.Effects[modeIndex];
 
                 for (int ch = 0; ch < ChannelCount; ch++)
@@ -271,7 +271,7 @@ namespace Tuner.Core
 
             if (version >= 8)
             {
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < ModeCount; i++)
                 {
                     repo.EffectNames[i] = ReadName(bytes, ref idx);
                 }
@@ -502,7 +502,7 @@ namespace Tuner.Core
                 WriteNames(w, repo.OutputNames, ChannelCount);
                 // Effect names and the sound-follow bytes are always written, because the output
                 // is always version 8.
-                WriteNames(w, repo.EffectNames, 6);
+                WriteNames(w, repo.EffectNames, ModeCount);
                 w.Write((byte)repo.SoundFollowEnabled);
                 w.Write((byte)repo.SoundFollowInputEffects[0]);
                 w.Write((byte)repo.SoundFollowInputEffects[1]);

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tuner.Tests;
 
-/// <summary>J2 connect and load, J3 unlock, and the frame rules under them.</summary>
+/// <summary>Connect and load, unlock, and the frame rules under them.</summary>
 public class ConnectionTests
 {
     private static readonly Repository Repo = Repository.Instance;

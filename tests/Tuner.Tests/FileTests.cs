@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tuner.Tests;
 
-/// <summary>J13: settings files, and writing a loaded file into the DSP.</summary>
+/// <summary>Settings files, and writing a loaded file into the DSP.</summary>
 public class FileTests
 {
     private static readonly Repository Repo = Repository.Instance;

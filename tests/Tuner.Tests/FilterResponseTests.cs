@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tuner.Tests;
 
-/// <summary>The curve math behind J6 and J7.</summary>
+/// <summary>The curve math behind the EQ and crossover curves.</summary>
 public class FilterResponseTests
 {
     [Theory]

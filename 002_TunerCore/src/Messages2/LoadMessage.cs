@@ -288,8 +288,8 @@ internal class LoadMessage : Message2
             for (var j = 0; j < 3; j++)
             {
                 effect.Noises[j].IsEnabled = ((flags >> j) & 1) > 0;
-                effect.Noises[j].Threshold = Clamp((sbyte)payload[offset++], -90, -50);
-                effect.Noises[j].ReleaseTime = Clamp((sbyte)payload[offset++], 1, 20);
+                effect.Noises[j].Threshold = Clamp((sbyte)payload[offset++], NoiseGate.ThresholdMin, NoiseGate.ThresholdMax);
+                effect.Noises[j].ReleaseTime = Clamp((sbyte)payload[offset++], NoiseGate.ReleaseTimeMin, NoiseGate.ReleaseTimeMax);
             }
 
             for (var j = 0; j < 3; j++)
