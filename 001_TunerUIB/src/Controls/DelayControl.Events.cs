@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -115,7 +116,7 @@ public partial class DelayControl
     {
         // Unparsable text, such as an empty box or a lone dot that the input filter lets through,
         // is never sent on. The box is reset from the current Delay and no command runs.
-        if (!double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+        if (!double.TryParse(box.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
             // バリデーション失敗：Delay の値から再計算
             box.Text = _msConv.Convert(Delay, typeof(string), null, null)?.ToString() ?? "0.00";
@@ -130,7 +131,7 @@ public partial class DelayControl
         if (box.Text == _focusedOldValue && !stepPending) return;   // 変化なし → コマンド不要
 
         // ConvertBack で正確な int raw 値を取得
-        var raw = _msConv.ConvertBack(box.Text, typeof(int), null, System.Globalization.CultureInfo.InvariantCulture);
+        var raw = _msConv.ConvertBack(box.Text, typeof(int), null, CultureInfo.InvariantCulture);
         // Delay changes only when ConvertBack returns an int. CommitCommand still runs after a
         // parsed value that did not convert.
         if (raw is int delay)

@@ -92,14 +92,14 @@ public class VolumeControl : UserControl
         // --- dark template ---
         _textBoxTemplate = new ControlTemplate(typeof(TextBox));
         // Named "Bd" so the trigger setters below can reach it by TargetName.
-        var bd = new FrameworkElementFactory(typeof(System.Windows.Controls.Border), "Bd");
-        bd.SetBinding(System.Windows.Controls.Border.BackgroundProperty,
+        var bd = new FrameworkElementFactory(typeof(Border), "Bd");
+        bd.SetBinding(Border.BackgroundProperty,
             new Binding { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent),
                           Path = new PropertyPath(nameof(Background)) });
-        bd.SetBinding(System.Windows.Controls.Border.BorderBrushProperty,
+        bd.SetBinding(Border.BorderBrushProperty,
             new Binding { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent),
                           Path = new PropertyPath(nameof(BorderBrush)) });
-        bd.SetBinding(System.Windows.Controls.Border.BorderThicknessProperty,
+        bd.SetBinding(Border.BorderThicknessProperty,
             new Binding { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent),
                           Path = new PropertyPath(nameof(BorderThickness)) });
         // ScrollViewer must be named PART_ContentHost, because TextBox draws its editable text
@@ -110,9 +110,9 @@ public class VolumeControl : UserControl
         bd.AppendChild(scroll);
         _textBoxTemplate.VisualTree = bd;
         var mouseTrigger = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-        mouseTrigger.Setters.Add(new Setter(System.Windows.Controls.Border.BorderBrushProperty, accent, "Bd"));
+        mouseTrigger.Setters.Add(new Setter(Border.BorderBrushProperty, accent, "Bd"));
         var focusTrigger = new Trigger { Property = UIElement.IsFocusedProperty, Value = true };
-        focusTrigger.Setters.Add(new Setter(System.Windows.Controls.Border.BorderBrushProperty, accent, "Bd"));
+        focusTrigger.Setters.Add(new Setter(Border.BorderBrushProperty, accent, "Bd"));
         _textBoxTemplate.Triggers.Add(mouseTrigger);
         _textBoxTemplate.Triggers.Add(focusTrigger);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -18,7 +19,7 @@ internal class EqualizerDelayViewModel : ObservableObject
 {
     public static Repository Repo => Repository.Instance;
 
-    private readonly System.ComponentModel.PropertyChangedEventHandler _repoHandler;
+    private readonly PropertyChangedEventHandler _repoHandler;
 
     public EqualizerDelayViewModel()
     {
@@ -326,7 +327,7 @@ internal class EqualizerDelayViewModel : ObservableObject
     /// </summary>
     public void Dispose()
     {
-        Tuner.Core.Repository.Instance.PropertyChanged -= _repoHandler;
+        Repository.Instance.PropertyChanged -= _repoHandler;
     }
 
     /// <summary>
@@ -335,7 +336,7 @@ internal class EqualizerDelayViewModel : ObservableObject
     /// </summary>
     public void Resume()
     {
-        Tuner.Core.Repository.Instance.PropertyChanged -= _repoHandler;
-        Tuner.Core.Repository.Instance.PropertyChanged += _repoHandler;
+        Repository.Instance.PropertyChanged -= _repoHandler;
+        Repository.Instance.PropertyChanged += _repoHandler;
     }
 }

@@ -16,8 +16,8 @@ namespace Tuner.UI.B.Views
     internal static class ChannelMenuHelper
     {
         // === 中文规范名 → 中文显示短名 ===
-        internal static readonly System.Collections.Generic.Dictionary<string, string> NameMap =
-            new System.Collections.Generic.Dictionary<string, string>
+        internal static readonly Dictionary<string, string> NameMap =
+            new Dictionary<string, string>
             {
                 // 前置
                 { "前置 左 高频", "前左高" }, { "前置 右 高频", "前右高" },

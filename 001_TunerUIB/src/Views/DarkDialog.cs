@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Tuner.UI.B.ViewModels;
@@ -149,7 +150,7 @@ internal static class DarkDialog
             Width = 80,
             Height = 30,
             FontSize = 13,
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
         };
         btn.Background  = new SolidColorBrush(isPrimary ? CyanColor : PanelColor);
         btn.Foreground  = Brushes.White;
@@ -157,23 +158,23 @@ internal static class DarkDialog
         btn.BorderThickness = new Thickness(1);
 
         // 无边框样式
-        var template = new System.Windows.Controls.ControlTemplate(typeof(Button));
+        var template = new ControlTemplate(typeof(Button));
         // A custom template replaces the default button chrome, which would otherwise ignore the
         // dark Background and draw its own look.
-        var factory = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.Border));
+        var factory = new FrameworkElementFactory(typeof(Border));
         // Background and BorderBrush are bound to the button itself, so changing btn.Background
         // later still shows up through the template.
-        factory.SetBinding(System.Windows.Controls.Border.BackgroundProperty,
-            new System.Windows.Data.Binding("Background") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
-        factory.SetBinding(System.Windows.Controls.Border.BorderBrushProperty,
-            new System.Windows.Data.Binding("BorderBrush") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
+        factory.SetBinding(Border.BackgroundProperty,
+            new Binding("Background") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
+        factory.SetBinding(Border.BorderBrushProperty,
+            new Binding("BorderBrush") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
         // The border thickness is fixed in the template, so the BorderThickness set on the button
         // has no visible effect.
-        factory.SetValue(System.Windows.Controls.Border.BorderThicknessProperty, new Thickness(1));
-        factory.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new CornerRadius(2));
-        var content = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
-        content.SetValue(System.Windows.FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        content.SetValue(System.Windows.FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        factory.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+        factory.SetValue(Border.CornerRadiusProperty, new CornerRadius(2));
+        var content = new FrameworkElementFactory(typeof(ContentPresenter));
+        content.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         factory.AppendChild(content);
         // The template has no triggers, so hover and pressed states look the same as the normal
         // state.
@@ -184,7 +185,7 @@ internal static class DarkDialog
     }
 
     /// <summary>对 PasswordBox 应用与其他控件一致的深色背景和边框。</summary>
-    public static void ApplyPasswordBoxStyle(System.Windows.Controls.PasswordBox pb)
+    public static void ApplyPasswordBoxStyle(PasswordBox pb)
     {
         // New brush instances are created on every call, so styling one box never changes another.
         pb.Background = new SolidColorBrush(PanelColor);

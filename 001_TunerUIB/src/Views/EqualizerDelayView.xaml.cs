@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -6,6 +7,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using CommunityToolkit.Mvvm.Input;
 using Tuner.Core;
 using Tuner.Core.Controls;
 using Tuner.Core.Models;
@@ -14,7 +16,7 @@ using Tuner.UI.B.ViewModels;
 
 namespace Tuner.UI.B.Views;
 
-public partial class EqualizerDelayView : System.Windows.Controls.UserControl
+public partial class EqualizerDelayView : UserControl
 {
     /// <summary>
     /// Order must match the slope ComboBox items: index 0 is the "off" entry, and each later index
@@ -42,7 +44,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
     /// it and skip the view-model write when nothing changed.
     /// </summary>
     string? _focusedOldValue;
-    System.Windows.Controls.Button[]? _muteButtons;
+    Button[]? _muteButtons;
     TextBox[]? _gainBoxes;
     TextBox[]? _freqBoxes;
     TextBox[]? _qBoxes;
@@ -59,7 +61,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
     static Binding? _curveFreqCommandBinding;
     Action<int>? _curveHpFreqChangingCallback;
     Action<int>? _curveLpFreqChangingCallback;
-    System.ComponentModel.PropertyChangedEventHandler? _repoHandler;
+    PropertyChangedEventHandler? _repoHandler;
 
     public EqualizerDelayView()
     {
@@ -117,9 +119,9 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
             if (Vm.IsLinked)
             {
                 Vm.IsLinked = false;
-                LinkButton.Background = new System.Windows.Media.SolidColorBrush(
-                    System.Windows.Media.Color.FromRgb(43, 48, 56));
-                LinkButton.Foreground = System.Windows.Media.Brushes.White;
+                LinkButton.Background = new SolidColorBrush(
+                    Color.FromRgb(43, 48, 56));
+                LinkButton.Foreground = Brushes.White;
                 LinkButton.BorderBrush = GetControlBorderBrush();
                 UpdateChannelCheckBoxes();
             }
@@ -231,7 +233,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
     {
         var phaseBtnStyle = (Style)Resources["PhaseButtonStyle"];
         var muteBtnStyle = (Style)Resources["MuteButtonStyle"];
-        _muteButtons = new System.Windows.Controls.Button[16];
+        _muteButtons = new Button[16];
         for (var i = 0; i < 16; i++)
         {
             var ch = i;
@@ -244,7 +246,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         for (var i = 0; i < 16; i++)
         {
             var ch = i;
-            var phaseBtn = new System.Windows.Controls.Button
+            var phaseBtn = new Button
             {
                 Tag = ch,
                 Style = phaseBtnStyle,
@@ -253,7 +255,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
                 Margin = new Thickness(0, 0, 2, 0),
             };
             phaseBtn.Click += PhaseButton_Click;
-            var muteBtn = new System.Windows.Controls.Button
+            var muteBtn = new Button
             {
                 Tag = ch,
                 Style = muteBtnStyle,
@@ -263,7 +265,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
             _muteButtons[ch] = muteBtn;
             var panel = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
+                Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 2, 0, 0),
@@ -321,7 +323,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         _focusedOldValue = box.Text;
         // Deferred at Input priority so the selection happens after a mouse click has placed the
         // caret, which would otherwise clear it.
-        _ = box.Dispatcher.BeginInvoke(() => box.SelectAll(), System.Windows.Threading.DispatcherPriority.Input);
+        _ = box.Dispatcher.BeginInvoke(() => box.SelectAll(), DispatcherPriority.Input);
     }
 
     void FreqBox_GotFocus(object sender, RoutedEventArgs e)
@@ -330,7 +332,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         EqBox_GotFocus(sender, e);
     }
 
-    void EqBox_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    void EqBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         var box = (TextBox)sender;
         if (e.Key == Key.Return)
@@ -345,17 +347,17 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         }
         else if (e.Key == Key.Left)
         {
-            box.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Previous));
+            box.MoveFocus(new TraversalRequest(FocusNavigationDirection.Previous));
             e.Handled = true;
         }
         else if (e.Key == Key.Right)
         {
-            box.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next));
+            box.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
             e.Handled = true;
         }
     }
 
-    void EqBox_MouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
+    void EqBox_MouseWheel(object sender, MouseWheelEventArgs e)
     {
         StepEqBox((TextBox)sender, e.Delta > 0 ? 1 : -1);
         e.Handled = true;
@@ -528,7 +530,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         }
     }
 
-    void HighFrequency_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    void HighFrequency_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Return)
         {
@@ -542,17 +544,17 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         }
         else if (e.Key == Key.Left)
         {
-            HighFrequency.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Previous));
+            HighFrequency.MoveFocus(new TraversalRequest(FocusNavigationDirection.Previous));
             e.Handled = true;
         }
         else if (e.Key == Key.Right)
         {
-            HighFrequency.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next));
+            HighFrequency.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
             e.Handled = true;
         }
     }
 
-    void LowFrequency_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    void LowFrequency_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Return)
         {
@@ -566,12 +568,12 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         }
         else if (e.Key == Key.Left)
         {
-            LowFrequency.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Previous));
+            LowFrequency.MoveFocus(new TraversalRequest(FocusNavigationDirection.Previous));
             e.Handled = true;
         }
         else if (e.Key == Key.Right)
         {
-            LowFrequency.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next));
+            LowFrequency.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
             e.Handled = true;
         }
     }
@@ -671,10 +673,10 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         var accentBrush = GetAccentBrush();
         LinkButton.Background = Vm.IsLinked
             ? accentBrush
-            : new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb(43, 48, 56));
+            : new SolidColorBrush(
+                Color.FromRgb(43, 48, 56));
         LinkButton.BorderBrush = Vm.IsLinked ? accentBrush : GetControlBorderBrush();
-        LinkButton.Foreground = System.Windows.Media.Brushes.White;
+        LinkButton.Foreground = Brushes.White;
         UpdateChannelCheckBoxes();
     }
 
@@ -764,7 +766,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
 
     void MuteButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is System.Windows.Controls.Button btn && btn.Tag != null)
+        if (sender is Button btn && btn.Tag != null)
         {
             var ch = int.Parse(btn.Tag.ToString());
             Repository.Instance.ActiveEffect.ToggleMute(ch);
@@ -773,14 +775,14 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         }
     }
 
-    static void ApplyMuteButton(System.Windows.Controls.Button btn, int ch)
+    static void ApplyMuteButton(Button btn, int ch)
     {
         // A stored volume of −2000 is what this view treats as muted.
         var muted = Repository.Instance.ActiveEffect.Volumes[ch] == -2000;
         btn.Content = muted ? "\U0000F0D0" : "\U0000F0C8";
         btn.Foreground = muted
-            ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 60, 60))
-            : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(136, 136, 136));
+            ? new SolidColorBrush(Color.FromRgb(220, 60, 60))
+            : new SolidColorBrush(Color.FromRgb(136, 136, 136));
     }
 
     void UpdateMuteButtons()
@@ -791,12 +793,12 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
     }
 
     SolidColorBrush GetAccentBrush() =>
-        Application.Current?.TryFindResource("BrandAccent") as System.Windows.Media.SolidColorBrush
-        ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(9, 158, 252));
+        Application.Current?.TryFindResource("BrandAccent") as SolidColorBrush
+        ?? new SolidColorBrush(Color.FromRgb(9, 158, 252));
 
     SolidColorBrush GetControlBorderBrush() =>
-        Application.Current?.TryFindResource("ControlBorder") as System.Windows.Media.SolidColorBrush
-        ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(58, 69, 80));
+        Application.Current?.TryFindResource("ControlBorder") as SolidColorBrush
+        ?? new SolidColorBrush(Color.FromRgb(58, 69, 80));
 
     void UpdatePhaseButtons()
     {
@@ -806,7 +808,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
         var borderBrush = GetControlBorderBrush();
         foreach (var panel in VolumeGrid.Children.OfType<StackPanel>())
         {
-            foreach (var btn in panel.Children.OfType<System.Windows.Controls.Button>())
+            foreach (var btn in panel.Children.OfType<Button>())
             {
                 if (btn.Tag == null) continue;
                 var content = btn.Content as string;
@@ -818,7 +820,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
                 btn.Content = phase != 0 ? L("反相") : L("正相");
                 btn.Background = phase != 0
                     ? accentBrush
-                    : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(43, 48, 56));
+                    : new SolidColorBrush(Color.FromRgb(43, 48, 56));
                 btn.BorderBrush = phase != 0 ? accentBrush : borderBrush;
             }
         }
@@ -826,7 +828,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
 
     void PhaseButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is System.Windows.Controls.Button btn && btn.Tag != null)
+        if (sender is Button btn && btn.Tag != null)
         {
             var ch = int.Parse(btn.Tag.ToString());
             var phases = Repository.Instance.ActiveEffect.Phases;
@@ -837,7 +839,7 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
             var accentBrush = GetAccentBrush();
             btn.Background = newPhase != 0
                 ? accentBrush
-                : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(43, 48, 56));
+                : new SolidColorBrush(Color.FromRgb(43, 48, 56));
             btn.BorderBrush = newPhase != 0 ? accentBrush : GetControlBorderBrush();
             // The phase array is written directly, so the change has to be announced here.
             Messenger.SendPhaseMessage(ch);
@@ -907,8 +909,8 @@ public partial class EqualizerDelayView : System.Windows.Controls.UserControl
             {
                 // Recreated on every rebind. They route the curve's mouse-up commit through
                 // OnCurveFilterFreqCommitted, which clears the drag throttle.
-                FreqCurve.HighPassFreqCommand = new CommunityToolkit.Mvvm.Input.RelayCommand<int>(freq => OnCurveFilterFreqCommitted(isHigh: true, freq));
-                FreqCurve.LowPassFreqCommand = new CommunityToolkit.Mvvm.Input.RelayCommand<int>(freq => OnCurveFilterFreqCommitted(isHigh: false, freq));
+                FreqCurve.HighPassFreqCommand = new RelayCommand<int>(freq => OnCurveFilterFreqCommitted(isHigh: true, freq));
+                FreqCurve.LowPassFreqCommand = new RelayCommand<int>(freq => OnCurveFilterFreqCommitted(isHigh: false, freq));
                 FreqCurve.HighPassFreqChangingCallback = _curveHpFreqChangingCallback;
                 FreqCurve.LowPassFreqChangingCallback = _curveLpFreqChangingCallback;
             }

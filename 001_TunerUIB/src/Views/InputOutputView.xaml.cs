@@ -1,7 +1,10 @@
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -11,7 +14,7 @@ using Tuner.UI;
 
 namespace Tuner.UI.B.Views
 {
-    public partial class InputOutputView : System.Windows.Controls.UserControl
+    public partial class InputOutputView : UserControl
     {
         private const int INPUT_COUNT = 20;
         private const int OUTPUT_COUNT = 16;
@@ -37,10 +40,10 @@ namespace Tuner.UI.B.Views
         /// All of these arrays are indexed by InputRows index and output column. They are filled
         /// once in BuildGrid and reused by RefreshData.
         /// </summary>
-        private readonly System.Windows.Controls.Primitives.ToggleButton[,] _toggles = new System.Windows.Controls.Primitives.ToggleButton[INPUT_COUNT, OUTPUT_COUNT];
-        private readonly System.Windows.Controls.TextBox[,]  _values  = new System.Windows.Controls.TextBox[INPUT_COUNT, OUTPUT_COUNT];
-        private readonly System.Windows.Controls.Primitives.ToggleButton[]                _phaseButtons = new System.Windows.Controls.Primitives.ToggleButton[INPUT_COUNT];
-        private readonly System.Windows.Controls.TextBlock[]                              _rowLabels    = new System.Windows.Controls.TextBlock[INPUT_COUNT];
+        private readonly ToggleButton[,] _toggles      = new ToggleButton[INPUT_COUNT, OUTPUT_COUNT];
+        private readonly TextBox[,]      _values       = new TextBox[INPUT_COUNT, OUTPUT_COUNT];
+        private readonly ToggleButton[]  _phaseButtons = new ToggleButton[INPUT_COUNT];
+        private readonly TextBlock[]     _rowLabels    = new TextBlock[INPUT_COUNT];
         /// <summary>
         /// Per cell, this holds the last non-zero level, used when a toggle is switched back on.
         /// </summary>
@@ -56,10 +59,10 @@ namespace Tuner.UI.B.Views
             InitializeComponent();
 
             // Load theme brushes
-            _brandAccentText = System.Windows.Application.Current?.TryFindResource("BrandAccentText") as SolidColorBrush
-                               ?? new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 212, 240));
-            _controlBorder = System.Windows.Application.Current?.TryFindResource("ControlBorder") as SolidColorBrush
-                             ?? new SolidColorBrush(System.Windows.Media.Color.FromRgb(58, 69, 80));
+            _brandAccentText = Application.Current?.TryFindResource("BrandAccentText") as SolidColorBrush
+                               ?? new SolidColorBrush(Color.FromRgb(0, 212, 240));
+            _controlBorder = Application.Current?.TryFindResource("ControlBorder") as SolidColorBrush
+                             ?? new SolidColorBrush(Color.FromRgb(58, 69, 80));
 
             BuildGrid();
             ChannelMenuHelper.LocaleChanged += OnLocaleChanged;
@@ -83,7 +86,7 @@ namespace Tuner.UI.B.Views
             };
         }
 
-        private void OnRepoPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void OnRepoPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             if ((e.PropertyName == "IsLoading" && !Repository.Instance.IsLoading) ||
                 e.PropertyName == "ActiveEffect")
@@ -127,7 +130,7 @@ namespace Tuner.UI.B.Views
                     phaseBtn.Content   = phase != 0 ? ChannelMenuHelper.L("反相") : ChannelMenuHelper.L("正相");
                     phaseBtn.Foreground = phase != 0
                         ? GetBrandAccentText()
-                        : new SolidColorBrush(System.Windows.Media.Color.FromRgb(170, 180, 190));
+                        : new SolidColorBrush(Color.FromRgb(170, 180, 190));
                     phaseBtn.Checked  += PhaseButton_Changed;
                     phaseBtn.Unchecked += PhaseButton_Changed;
                 }
@@ -178,12 +181,12 @@ namespace Tuner.UI.B.Views
         }
 
         // ── Helpers ─────────────────────────────────────────────────────
-        private static void OpenOutputMenu(System.Windows.Controls.Button btn, int channelNumber)
+        private static void OpenOutputMenu(Button btn, int channelNumber)
         {
             ChannelMenuHelper.OpenOutputMenu(btn, channelNumber);
         }
 
-        private static void OpenSourceMenu(System.Windows.Controls.Button btn, int channelNumber = 0)
+        private static void OpenSourceMenu(Button btn, int channelNumber = 0)
         {
             ChannelMenuHelper.OpenInputMenu(btn, channelNumber);
         }
@@ -254,56 +257,56 @@ namespace Tuner.UI.B.Views
             {
                 var cellPanel = new StackPanel
                 {
-                    Orientation         = System.Windows.Controls.Orientation.Horizontal,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    VerticalAlignment   = System.Windows.VerticalAlignment.Center,
+                    Orientation         = Orientation.Horizontal,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment   = VerticalAlignment.Center,
                 };
                 cellPanel.Children.Add(new TextBlock
                 {
                     Text                = (c + 1).ToString(),
-                    Foreground          = new SolidColorBrush(System.Windows.Media.Color.FromRgb(9, 158, 252)),
+                    Foreground          = new SolidColorBrush(Color.FromRgb(9, 158, 252)),
                     FontSize            = 11,
-                    VerticalAlignment   = System.Windows.VerticalAlignment.Center,
+                    VerticalAlignment   = VerticalAlignment.Center,
                     Margin              = new Thickness(0, 0, 3, 0),
                 });
-                var nameBtn = new System.Windows.Controls.Button
+                var nameBtn = new Button
                 {
                     FontSize          = 11,
                     Height            = NUM_CELL_WIDTH,
                     MaxWidth          = 72,
                     Padding           = new Thickness(4, 2, 4, 2),
                     IsTabStop         = false,
-                    Foreground        = System.Windows.Media.Brushes.White,
-                    Background        = new SolidColorBrush(System.Windows.Media.Color.FromRgb(43, 48, 56)),
+                    Foreground        = Brushes.White,
+                    Background        = new SolidColorBrush(Color.FromRgb(43, 48, 56)),
                     BorderBrush       = GetControlBorder(),
                     BorderThickness   = new Thickness(1),
                     Tag               = c,
                 };
                 var nameContent = new TextBlock
                 {
-                    VerticalAlignment   = System.Windows.VerticalAlignment.Center,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    TextAlignment       = System.Windows.TextAlignment.Center,
+                    VerticalAlignment   = VerticalAlignment.Center,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    TextAlignment       = TextAlignment.Center,
                     TextTrimming        = TextTrimming.CharacterEllipsis,
                 };
                 // The binding path indexes OutputNames by column, for example "[0]" for output 1.
-                nameContent.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding($"[{c}]")
+                nameContent.SetBinding(TextBlock.TextProperty, new Binding($"[{c}]")
                 {
                     Source = Repository.Instance.OutputNames,
-                    Mode   = System.Windows.Data.BindingMode.OneWay,
+                    Mode   = BindingMode.OneWay,
                 });
                 var dropArrow = new TextBlock
                 {
                     Text              = "▾",
                     FontSize          = 9,
                     Margin            = new Thickness(0, 1, 3, 0),
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    Foreground        = new SolidColorBrush(System.Windows.Media.Color.FromRgb(180, 180, 180)),
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Foreground        = new SolidColorBrush(Color.FromRgb(180, 180, 180)),
                 };
-                System.Windows.Controls.DockPanel.SetDock(dropArrow, System.Windows.Controls.Dock.Right);
-                nameBtn.Content = new System.Windows.Controls.DockPanel
+                DockPanel.SetDock(dropArrow, Dock.Right);
+                nameBtn.Content = new DockPanel
                 {
-                    VerticalAlignment   = System.Windows.VerticalAlignment.Center,
+                    VerticalAlignment   = VerticalAlignment.Center,
                     LastChildFill       = true,
                     Children            = { dropArrow, nameContent },
                 };
@@ -357,12 +360,12 @@ namespace Tuner.UI.B.Views
 
         private static void AddSeparator(Grid grid, int row)
         {
-            var sep = new System.Windows.Controls.Border
+            var sep = new Border
             {
                 Height     = 1,
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(58, 69, 80)),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+                Background = new SolidColorBrush(Color.FromRgb(58, 69, 80)),
+                VerticalAlignment = VerticalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
             };
             Grid.SetRow(sep, row);
             Grid.SetColumn(sep, 0);
@@ -371,28 +374,28 @@ namespace Tuner.UI.B.Views
             grid.Children.Add(sep);
         }
 
-        private System.Windows.UIElement MakeLabelCell(int rowIndex)
+        private UIElement MakeLabelCell(int rowIndex)
         {
             var (label, routeType, inputIndex) = InputRows[rowIndex];
             var color = routeType switch
             {
-                (int)Route.RouteTypes.Low   => System.Windows.Media.Color.FromRgb(0, 204, 120),
-                (int)Route.RouteTypes.Digit => System.Windows.Media.Color.FromRgb(204, 140, 0),
-                _                              => System.Windows.Media.Color.FromRgb(9, 158, 252),
+                (int)Route.RouteTypes.Low   => Color.FromRgb(0, 204, 120),
+                (int)Route.RouteTypes.Digit => Color.FromRgb(204, 140, 0),
+                _                              => Color.FromRgb(9, 158, 252),
             };
 
-            var sepBorder = new System.Windows.Controls.Border
+            var sepBorder = new Border
             {
                 Width               = NUM_CELL_WIDTH,
-                VerticalAlignment   = System.Windows.VerticalAlignment.Center,
+                VerticalAlignment   = VerticalAlignment.Center,
                 Child               = new TextBlock
                 {
                     Text                = (routeType == 0) ? label : string.Empty,
                     FontSize            = 12,
                     Foreground          = new SolidColorBrush(color),
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    VerticalAlignment   = System.Windows.VerticalAlignment.Center,
-                    TextAlignment       = System.Windows.TextAlignment.Center,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment   = VerticalAlignment.Center,
+                    TextAlignment       = TextAlignment.Center,
                 },
             };
 
@@ -402,14 +405,14 @@ namespace Tuner.UI.B.Views
                 (int)Route.RouteTypes.Digit => Repository.Instance.ActiveEffect.DigitInputs,
                 _                              => Repository.Instance.ActiveEffect.HighInputs,
             };
-            var phaseBtn   = new System.Windows.Controls.Primitives.ToggleButton
+            var phaseBtn   = new ToggleButton
             {
                 IsChecked      = inputs[inputIndex].Phase != 0,
                 Width          = PHASE_BTN_WIDTH,
                 Height         = NUM_CELL_WIDTH,
                 FontSize       = 10,
                 IsTabStop      = false,
-                Foreground     = inputs[inputIndex].Phase != 0 ? GetBrandAccentText() : new SolidColorBrush(System.Windows.Media.Color.FromRgb(170, 180, 190)),
+                Foreground     = inputs[inputIndex].Phase != 0 ? GetBrandAccentText() : new SolidColorBrush(Color.FromRgb(170, 180, 190)),
                 Padding        = new Thickness(2, 0, 2, 0),
                 Margin         = new Thickness(4, 0, 0, 0),
                 Content        = inputs[inputIndex].Phase != 0 ? ChannelMenuHelper.L("反相") : ChannelMenuHelper.L("正相"),
@@ -422,13 +425,13 @@ namespace Tuner.UI.B.Views
 
             var dockPanel = new DockPanel
             {
-                VerticalAlignment   = System.Windows.VerticalAlignment.Center,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+                VerticalAlignment   = VerticalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
                 Margin              = new Thickness(2, 0, 2, 0),
                 LastChildFill        = true,
             };
-            DockPanel.SetDock(sepBorder, System.Windows.Controls.Dock.Left);
-            DockPanel.SetDock(phaseBtn,   System.Windows.Controls.Dock.Right);
+            DockPanel.SetDock(sepBorder, Dock.Left);
+            DockPanel.SetDock(phaseBtn,   Dock.Right);
             dockPanel.Children.Add(sepBorder);
             dockPanel.Children.Add(phaseBtn);
 
@@ -437,41 +440,41 @@ namespace Tuner.UI.B.Views
             if (routeType == 0)
             {
                 // CH inputs: clickable source button
-                var nameBtn = new System.Windows.Controls.Button
+                var nameBtn = new Button
                 {
                     FontSize        = 11,
                     Height          = NUM_CELL_WIDTH,
                     Padding         = new Thickness(4, 0, 4, 0),
                     IsTabStop       = false,
-                    Foreground      = System.Windows.Media.Brushes.White,
-                    Background      = new SolidColorBrush(System.Windows.Media.Color.FromRgb(43, 48, 56)),
+                    Foreground      = Brushes.White,
+                    Background      = new SolidColorBrush(Color.FromRgb(43, 48, 56)),
                     BorderBrush     = GetControlBorder(),
                     BorderThickness = new Thickness(1),
                 };
                 var nameContent = new TextBlock
                 {
-                    VerticalAlignment   = System.Windows.VerticalAlignment.Center,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    TextAlignment       = System.Windows.TextAlignment.Center,
+                    VerticalAlignment   = VerticalAlignment.Center,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    TextAlignment       = TextAlignment.Center,
                     TextTrimming        = TextTrimming.CharacterEllipsis,
                 };
-                nameContent.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding($"[{inputIndex}]")
+                nameContent.SetBinding(TextBlock.TextProperty, new Binding($"[{inputIndex}]")
                 {
                     Source = Repository.Instance.InputNames,
-                    Mode   = System.Windows.Data.BindingMode.OneWay,
+                    Mode   = BindingMode.OneWay,
                 });
                 var dropArrow = new TextBlock
                 {
                     Text              = "▾",
                     FontSize          = 9,
                     Margin            = new Thickness(0, 1, 3, 0),
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    Foreground        = new SolidColorBrush(System.Windows.Media.Color.FromRgb(180, 180, 180)),
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Foreground        = new SolidColorBrush(Color.FromRgb(180, 180, 180)),
                 };
-                System.Windows.Controls.DockPanel.SetDock(dropArrow, System.Windows.Controls.Dock.Right);
-                nameBtn.Content = new System.Windows.Controls.DockPanel
+                DockPanel.SetDock(dropArrow, Dock.Right);
+                nameBtn.Content = new DockPanel
                 {
-                    VerticalAlignment   = System.Windows.VerticalAlignment.Center,
+                    VerticalAlignment   = VerticalAlignment.Center,
                     LastChildFill       = true,
                     Children            = { dropArrow, nameContent },
                 };
@@ -489,9 +492,9 @@ namespace Tuner.UI.B.Views
                     Text                = ChannelMenuHelper.L(label),
                     FontSize            = 12,
                     Foreground          = new SolidColorBrush(color),
-                    VerticalAlignment   = System.Windows.VerticalAlignment.Center,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    TextAlignment       = System.Windows.TextAlignment.Center,
+                    VerticalAlignment   = VerticalAlignment.Center,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    TextAlignment       = TextAlignment.Center,
                 };
                 _rowLabels[rowIndex] = staticLabel;
                 dockPanel.Children.Add(staticLabel);
@@ -500,22 +503,22 @@ namespace Tuner.UI.B.Views
             return dockPanel;
         }
 
-        private System.Windows.UIElement MakeCell(int rowIndex, int output)
+        private UIElement MakeCell(int rowIndex, int output)
         {
             int pct    = GetPercentage(rowIndex, output);
             bool isOn  = pct > 0;
 
-            var valueBox = new System.Windows.Controls.TextBox
+            var valueBox = new TextBox
             {
                 Text              = pct.ToString(),
-                Foreground        = System.Windows.Media.Brushes.White,
-                Background        = System.Windows.Media.Brushes.Transparent,
+                Foreground        = Brushes.White,
+                Background        = Brushes.Transparent,
                 BorderThickness   = new Thickness(0),
                 FontSize          = 11,
                 Width             = NUM_CELL_WIDTH + 4,
-                TextAlignment     = System.Windows.TextAlignment.Right,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
+                TextAlignment     = TextAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Center,
+                VerticalContentAlignment = VerticalAlignment.Center,
                 Margin            = new Thickness(0, 0, 3, 0),
                 MaxLength         = 3,
                 Tag               = Tuple.Create(rowIndex, output),
@@ -533,29 +536,29 @@ namespace Tuner.UI.B.Views
 
             var stackPanel = new StackPanel
             {
-                Orientation         = System.Windows.Controls.Orientation.Horizontal,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                VerticalAlignment   = System.Windows.VerticalAlignment.Center,
+                Orientation         = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment   = VerticalAlignment.Center,
                 Margin              = new Thickness(1, 0, 1, 0),
             };
             stackPanel.Children.Add(valueBox);
             stackPanel.Children.Add(toggle);
 
-            var cellBorder = new System.Windows.Controls.Border
+            var cellBorder = new Border
             {
-                Background  = new SolidColorBrush(System.Windows.Media.Color.FromRgb(63, 79, 94)),
+                Background  = new SolidColorBrush(Color.FromRgb(63, 79, 94)),
                 Height      = ROW_HEIGHT - 4,
                 Margin      = new Thickness(3, 2, 3, 2),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
-                VerticalAlignment   = System.Windows.VerticalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                VerticalAlignment   = VerticalAlignment.Center,
                 Child       = stackPanel,
             };
             return cellBorder;
         }
 
-        private System.Windows.Controls.Primitives.ToggleButton MakeToggle(bool isOn, int rowIndex, int output)
+        private ToggleButton MakeToggle(bool isOn, int rowIndex, int output)
         {
-            var toggle = new System.Windows.Controls.Primitives.ToggleButton
+            var toggle = new ToggleButton
             {
                 IsChecked     = isOn,
                 Width         = 42,
@@ -577,7 +580,7 @@ namespace Tuner.UI.B.Views
 
         private void PhaseButton_Changed(object sender, RoutedEventArgs e)
         {
-            var btn      = (System.Windows.Controls.Primitives.ToggleButton)sender;
+            var btn      = (ToggleButton)sender;
             int rowIndex = (int)btn.Tag;
             var (_, routeType, inputIndex) = InputRows[rowIndex];
             // The model stores phase as 1 when inverted and 0 otherwise. Any non-zero value read
@@ -593,7 +596,7 @@ namespace Tuner.UI.B.Views
 
             inputs[inputIndex].Phase = phase;
             btn.Content    = phase != 0 ? ChannelMenuHelper.L("反相") : ChannelMenuHelper.L("正相");
-            btn.Foreground = phase != 0 ? GetBrandAccentText() : new SolidColorBrush(System.Windows.Media.Color.FromRgb(170, 180, 190));
+            btn.Foreground = phase != 0 ? GetBrandAccentText() : new SolidColorBrush(Color.FromRgb(170, 180, 190));
 
             // A phase change is sent as a route message for each of the 16 outputs of that input.
             for (int c = 0; c < OUTPUT_COUNT; c++)
@@ -602,7 +605,7 @@ namespace Tuner.UI.B.Views
 
         private void Toggle_Changed(object sender, RoutedEventArgs e)
         {
-            var btn      = (System.Windows.Controls.Primitives.ToggleButton)sender;
+            var btn      = (ToggleButton)sender;
             var tag      = (Tuple<int, int>)btn.Tag;
             int rowIndex = tag.Item1;
             int output   = tag.Item2;
@@ -628,7 +631,7 @@ namespace Tuner.UI.B.Views
 
         private void ValueBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            var box      = (System.Windows.Controls.TextBox)sender;
+            var box      = (TextBox)sender;
             var newText  = box.Text.Remove(box.SelectionStart, box.SelectionLength)
                                     .Insert(box.SelectionStart, e.Text);
 
@@ -642,22 +645,22 @@ namespace Tuner.UI.B.Views
 
         private void ValueBox_GotFocus(object sender, RoutedEventArgs e)
         {
-            var box = (System.Windows.Controls.TextBox)sender;
+            var box = (TextBox)sender;
             // The select is posted at Input priority so that it runs after the click that gave
             // focus has placed the caret. Otherwise that click would clear the selection.
             box.Dispatcher.BeginInvoke(
                 new Action(() => box.SelectAll()),
-                System.Windows.Threading.DispatcherPriority.Input);
+                DispatcherPriority.Input);
         }
 
         private void ValueBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            CommitValueInput((System.Windows.Controls.TextBox)sender);
+            CommitValueInput((TextBox)sender);
         }
 
         private void ValueBox_KeyDown(object sender, KeyEventArgs e)
         {
-            var box = (System.Windows.Controls.TextBox)sender;
+            var box = (TextBox)sender;
             if (e.Key == Key.Return)
             {
                 CommitValueInput(box);
@@ -677,12 +680,12 @@ namespace Tuner.UI.B.Views
             {
                 // Left and Right move focus to the neighbouring cell instead of moving the caret
                 // inside the box.
-                box.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Previous));
+                box.MoveFocus(new TraversalRequest(FocusNavigationDirection.Previous));
                 e.Handled = true;
             }
             else if (e.Key == Key.Right)
             {
-                box.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next));
+                box.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                 e.Handled = true;
             }
         }
@@ -690,11 +693,11 @@ namespace Tuner.UI.B.Views
         private void ValueBox_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
             // Each wheel event moves one step whatever the size of Delta.
-            StepValue((System.Windows.Controls.TextBox)sender, e.Delta > 0 ? 1 : -1);
+            StepValue((TextBox)sender, e.Delta > 0 ? 1 : -1);
             e.Handled = true;
         }
 
-        private void StepValue(System.Windows.Controls.TextBox box, int step)
+        private void StepValue(TextBox box, int step)
         {
             var tag      = (Tuple<int, int>)box.Tag;
             int rowIndex = tag.Item1;
@@ -753,7 +756,7 @@ namespace Tuner.UI.B.Views
             _stepTimer.Start();
         }
 
-        private void CommitValueInput(System.Windows.Controls.TextBox box)
+        private void CommitValueInput(TextBox box)
         {
             var tag      = (Tuple<int, int>)box.Tag;
             int rowIndex = tag.Item1;

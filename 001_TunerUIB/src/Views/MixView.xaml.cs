@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection.Emit;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Tuner.Core;
 using Tuner.Core.Models;
 
@@ -39,7 +42,7 @@ namespace Tuner.UI.B.Views
         /// every one of its cells reads as 0.
         /// </summary>
         private readonly Dictionary<int, int> _inputToSlot = new Dictionary<int, int>();
-        private System.Windows.Threading.DispatcherTimer _stepTimer;
+        private DispatcherTimer _stepTimer;
         private int _pendingStepInput = -1;
         private int _pendingStepOutput = -1;
 
@@ -130,7 +133,7 @@ namespace Tuner.UI.B.Views
 
         private void ShowToast(string message) => ToastRequested?.Invoke(message);
 
-        private void OnRepoPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void OnRepoPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Loading finishes and effect switches both need a full reload; a mask change only
             // needs enablement reapplied. All work is posted to the dispatcher because the change
@@ -236,10 +239,10 @@ namespace Tuner.UI.B.Views
                     TextAlignment = TextAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 };
-                nameTb.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding($"[{oi}]")
+                nameTb.SetBinding(TextBlock.TextProperty, new Binding($"[{oi}]")
                 {
                     Source = Repository.Instance.OutputNames,
-                    Mode = System.Windows.Data.BindingMode.OneWay,
+                    Mode = BindingMode.OneWay,
                 });
 
                 var chevron = new TextBlock
@@ -330,10 +333,10 @@ namespace Tuner.UI.B.Views
                 TextAlignment = TextAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
             };
-            nameTb.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding($"[{rowIndex}]")
+            nameTb.SetBinding(TextBlock.TextProperty, new Binding($"[{rowIndex}]")
             {
                 Source = Repository.Instance.InputNames,
-                Mode = System.Windows.Data.BindingMode.OneWay,
+                Mode = BindingMode.OneWay,
             });
 
             var chevron = new TextBlock
@@ -527,7 +530,7 @@ namespace Tuner.UI.B.Views
             TextBox box = (TextBox)sender;
             // Selecting is deferred to input priority because a select done during GotFocus is
             // undone by the mouse click that gave the box focus.
-            box.Dispatcher.BeginInvoke(new Action(() => box.SelectAll()), System.Windows.Threading.DispatcherPriority.Input);
+            box.Dispatcher.BeginInvoke(new Action(() => box.SelectAll()), DispatcherPriority.Input);
         }
 
         private void ValueBox_LostFocus(object sender, RoutedEventArgs e)
@@ -628,7 +631,7 @@ namespace Tuner.UI.B.Views
             {
                 // Each step restarts a 150 ms timer, so a burst of wheel or arrow steps sends one
                 // route message after the user pauses instead of one per step.
-                _stepTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
+                _stepTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
                 _stepTimer.Tick += (__, ___) =>
                 {
                     _stepTimer.Stop();
