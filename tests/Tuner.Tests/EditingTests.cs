@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tuner.Tests;
 
-/// <summary>J4 to J12: each edit reaches the DSP as the pages send it.</summary>
+/// <summary>Each edit reaches the DSP as the pages send it.</summary>
 public class EditingTests
 {
     private static readonly Repository Repo = Repository.Instance;

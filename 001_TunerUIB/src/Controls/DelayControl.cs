@@ -143,7 +143,7 @@ public partial class DelayControl : UserControl
 
 
         // ボタン statics
-        var bPlusMinus = new ControlTemplate(typeof(Button));
+        var plusMinusTemplate = new ControlTemplate(typeof(Button));
         var factory = new FrameworkElementFactory(typeof(Border));
         // The template border takes Background from the button through TemplatedParent, so the
         // style setter's brush shows. The template draws no border, so BorderThickness has no
@@ -155,7 +155,7 @@ public partial class DelayControl : UserControl
         presenter.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         presenter.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         factory.AppendChild(presenter);
-        bPlusMinus.VisualTree = factory;
+        plusMinusTemplate.VisualTree = factory;
 
         _plusMinusStyle = new Style(typeof(Button));
         _plusMinusStyle.Setters.Add(new Setter(Control.BackgroundProperty, btnBgBrush));
@@ -165,7 +165,7 @@ public partial class DelayControl : UserControl
         _plusMinusStyle.Setters.Add(new Setter(FrameworkElement.HeightProperty, 18.0));
         _plusMinusStyle.Setters.Add(new Setter(Control.FontSizeProperty, 12.0));
         _plusMinusStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
-        _plusMinusStyle.Setters.Add(new Setter(Control.TemplateProperty, bPlusMinus));
+        _plusMinusStyle.Setters.Add(new Setter(Control.TemplateProperty, plusMinusTemplate));
         // The style is sealed so it is frozen and can be shared by both buttons.
         _plusMinusStyle.Seal();
 

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Tuner.Core;
-using Tuner.Core.Converters;
 
 namespace Tuner.UI.B.Controls;
 
@@ -39,8 +38,6 @@ public class VolumeControl : UserControl
     internal  TextBox                  InputText;
     private ControlTemplate            _textBoxTemplate;
     private Style                      _textBoxStyle;
-
-    private static readonly VolumeToDbConverter _conv = new();
 
     public int Channel
     {
@@ -168,7 +165,7 @@ public class VolumeControl : UserControl
 
     // --- dB helpers ---
 
-    private double GetDb() => (double)Volume / 100.0;
+    private double GetDb() => Volume / 100.0;
 
     private void SetDb(double db, bool debounce = false)
     {

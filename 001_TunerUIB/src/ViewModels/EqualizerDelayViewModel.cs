@@ -196,8 +196,8 @@ internal class EqualizerDelayViewModel : ObservableObject
             // The protocol message carries both filter types, so the unchanged side is re-read
             // from the model.
             Messenger.SendFilterTypeMessage(ch,
-                (byte)UiTypeToProtocol(uiType),
-                (byte)UiTypeToProtocol(Repo.ActiveEffect.CrossOvers[ch].LowType));
+                UiTypeToProtocol(uiType),
+                UiTypeToProtocol(Repo.ActiveEffect.CrossOvers[ch].LowType));
         }
     }
 
@@ -207,8 +207,8 @@ internal class EqualizerDelayViewModel : ObservableObject
         {
             Repo.ActiveEffect.CrossOvers[ch].LowType = uiType;
             Messenger.SendFilterTypeMessage(ch,
-                (byte)UiTypeToProtocol(Repo.ActiveEffect.CrossOvers[ch].HighType),
-                (byte)UiTypeToProtocol(uiType));
+                UiTypeToProtocol(Repo.ActiveEffect.CrossOvers[ch].HighType),
+                UiTypeToProtocol(uiType));
         }
     }
 

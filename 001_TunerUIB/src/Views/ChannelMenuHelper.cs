@@ -180,7 +180,7 @@ namespace Tuner.UI.B.Views
                            { "正相", "Norm" }, { "反相", "Inv" },
                            { "RCA左", "RCA L" }, { "RCA右", "RCA R" }, { "数字左", "DIG L" }, { "数字右", "DIG R" },
                            { "开启", "ON" }, { "关闭", "OFF" },
-                           // FourthPage
+                           // 关于页
                            { "音效跟随", "Sound Follow" }, { "数字", "Digital" }, { "高电平", "High" }, { "低电平", "Low" },
                            { "蓝牙/OTG/U盘", "BT/OTG/USB" }, { "RCA模式", "RCA Mode" },
                            { "设置连接密码", "Set Password" }, { "恢复出厂设置", "Factory Reset" },

@@ -192,15 +192,15 @@ public partial class EqualizerDelayView : UserControl
             };
 
         // The event argument is the band index; out-of-range indexes are ignored.
-        Vm.EqBandChanged += (_) => Dispatcher.Invoke(() =>
+        Vm.EqBandChanged += band => Dispatcher.Invoke(() =>
         {
-            var btn = Vm.SelectedChannel;
-            var eq = Repository.Instance.ActiveEffect.Equalizers[btn];
-            if (_ >= 0 && _ < 36)
+            var channel = Vm.SelectedChannel;
+            var eq = Repository.Instance.ActiveEffect.Equalizers[channel];
+            if (band >= 0 && band < 36)
             {
                 // Gain is stored in hundredths of a dB: 250 shows as "2.50".
-                if (_gainBoxes != null) _gainBoxes[_].Text = (eq.Bands[_].Gain / 100.0).ToString("F2");
-                if (_freqBoxes != null) _freqBoxes[_].Text = eq.Bands[_].Frequency.ToString();
+                if (_gainBoxes != null) _gainBoxes[band].Text = (eq.Bands[band].Gain / 100.0).ToString("F2");
+                if (_freqBoxes != null) _freqBoxes[band].Text = eq.Bands[band].Frequency.ToString();
             }
         });
 
@@ -890,18 +890,18 @@ public partial class EqualizerDelayView : UserControl
         _updatingBindings = true;
         try
         {
-            var btn = Vm.SelectedChannel;
-            var eq = Repository.Instance.ActiveEffect.Equalizers[btn];
-            var xp = Repository.Instance.ActiveEffect.CrossOvers[btn];
+            var channel = Vm.SelectedChannel;
+            var eq = Repository.Instance.ActiveEffect.Equalizers[channel];
+            var xp = Repository.Instance.ActiveEffect.CrossOvers[channel];
             // Rebinding the curve to the selected channel's paths makes it follow that channel's
             // equalizer and crossover objects in the repository.
-            FreqCurve?.SetBinding(FrequencyResponseCurve.BandsProperty, _curveBandsBindings[btn]);
-            FreqCurve?.SetBinding(FrequencyResponseCurve.HighPassFreqProperty, _curveHpFreqBindings[btn]);
-            FreqCurve?.SetBinding(FrequencyResponseCurve.HighPassSlopeProperty, _curveHpSlopeBindings[btn]);
-            FreqCurve?.SetBinding(FrequencyResponseCurve.LowPassFreqProperty, _curveLpFreqBindings[btn]);
-            FreqCurve?.SetBinding(FrequencyResponseCurve.LowPassSlopeProperty, _curveLpSlopeBindings[btn]);
-            FreqCurve?.SetBinding(FrequencyResponseCurve.HighPassTypeProperty, _curveHpTypeBindings[btn]);
-            FreqCurve?.SetBinding(FrequencyResponseCurve.LowPassTypeProperty, _curveLpTypeBindings[btn]);
+            FreqCurve?.SetBinding(FrequencyResponseCurve.BandsProperty, _curveBandsBindings[channel]);
+            FreqCurve?.SetBinding(FrequencyResponseCurve.HighPassFreqProperty, _curveHpFreqBindings[channel]);
+            FreqCurve?.SetBinding(FrequencyResponseCurve.HighPassSlopeProperty, _curveHpSlopeBindings[channel]);
+            FreqCurve?.SetBinding(FrequencyResponseCurve.LowPassFreqProperty, _curveLpFreqBindings[channel]);
+            FreqCurve?.SetBinding(FrequencyResponseCurve.LowPassSlopeProperty, _curveLpSlopeBindings[channel]);
+            FreqCurve?.SetBinding(FrequencyResponseCurve.HighPassTypeProperty, _curveHpTypeBindings[channel]);
+            FreqCurve?.SetBinding(FrequencyResponseCurve.LowPassTypeProperty, _curveLpTypeBindings[channel]);
             FreqCurve?.SetBinding(FrequencyResponseCurve.GainCommandProperty, _curveGainCommandBinding);
             FreqCurve?.SetBinding(FrequencyResponseCurve.FrequencyCommandProperty, _curveFreqCommandBinding);
 

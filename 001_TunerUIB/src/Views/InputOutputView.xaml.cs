@@ -157,9 +157,8 @@ namespace Tuner.UI.B.Views
 
         private void OnLocaleChanged()
         {
-            Action refreshLocale = RefreshLocale;
             // Invoke is synchronous, so the caller waits until the labels are updated.
-            Dispatcher.Invoke(refreshLocale);
+            Dispatcher.Invoke(RefreshLocale);
         }
 
         private void RefreshLocale()
@@ -174,9 +173,9 @@ namespace Tuner.UI.B.Views
             }
             for (int r = 0; r < INPUT_COUNT; r++)
             {
-                var phase = _phaseButtons[r];
-                if (phase != null)
-                    phase.Content = phase.IsChecked == true ? L("反相") : L("正相");
+                var phaseBtn = _phaseButtons[r];
+                if (phaseBtn != null)
+                    phaseBtn.Content = phaseBtn.IsChecked == true ? L("反相") : L("正相");
             }
         }
 
@@ -390,7 +389,7 @@ namespace Tuner.UI.B.Views
                 VerticalAlignment   = VerticalAlignment.Center,
                 Child               = new TextBlock
                 {
-                    Text                = (routeType == 0) ? label : string.Empty,
+                    Text                = (routeType == (int)Route.RouteTypes.High) ? label : string.Empty,
                     FontSize            = 12,
                     Foreground          = new SolidColorBrush(color),
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -437,7 +436,7 @@ namespace Tuner.UI.B.Views
 
             // High rows get a button bound to Repository.InputNames that opens the source menu.
             // The other rows get a localized static label, which is tracked for locale refresh.
-            if (routeType == 0)
+            if (routeType == (int)Route.RouteTypes.High)
             {
                 // CH inputs: clickable source button
                 var nameBtn = new Button

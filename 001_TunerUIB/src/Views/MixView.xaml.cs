@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Reflection.Emit;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -456,9 +455,9 @@ namespace Tuner.UI.B.Views
         private void Toggle_Changed(object sender, RoutedEventArgs e)
         {
             var tb = (ToggleButton)sender;
-            var ch = (Tuple<int, int>)tb.Tag;
-            int input = ch.Item1;
-            int output = ch.Item2;
+            var cell = (Tuple<int, int>)tb.Tag;
+            int input = cell.Item1;
+            int output = cell.Item2;
 
             if (tb.IsChecked == true)
             {
@@ -489,7 +488,7 @@ namespace Tuner.UI.B.Views
                 int restoredPct = _savedPct[input, output] > 0 ? _savedPct[input, output] : 100;
                 ActiveEffect.MixRoutes[output].Percentages[slot] = restoredPct;
                 _values[input, output].Text = restoredPct.ToString();
-                Messenger.SendRouteMessage(3, slot, output);
+                Messenger.SendRouteMessage((int)Route.RouteTypes.Mix, slot, output);
             }
             else
             {
@@ -502,7 +501,7 @@ namespace Tuner.UI.B.Views
                         _savedPct[input, output] = currentPct;
                     ActiveEffect.MixRoutes[output].Percentages[slot] = 0;
                     _values[input, output].Text = "0";
-                    Messenger.SendRouteMessage(3, slot, output);
+                    Messenger.SendRouteMessage((int)Route.RouteTypes.Mix, slot, output);
                     // Switching off the last active route of an input releases its slot for
                     // another input.
                     TryFreeSlot(input);
@@ -580,15 +579,15 @@ namespace Tuner.UI.B.Views
         /// </summary>
         private void StepValue(TextBox box, int step)
         {
-            var ch = (Tuple<int, int>)box.Tag;
-            int input = ch.Item1, output = ch.Item2;
+            var cell = (Tuple<int, int>)box.Tag;
+            int input = cell.Item1, output = cell.Item2;
 
             // Another cell still pending is sent first, and its slot released if that was its
             // last route, so its change is not lost.
             if (_pendingStepInput >= 0 && (_pendingStepInput != input || _pendingStepOutput != output)
                 && _inputToSlot.TryGetValue(_pendingStepInput, out int pendingSlot))
             {
-                Messenger.SendRouteMessage(3, pendingSlot, _pendingStepOutput);
+                Messenger.SendRouteMessage((int)Route.RouteTypes.Mix, pendingSlot, _pendingStepOutput);
                 TryFreeSlot(_pendingStepInput);
                 _pendingStepInput = -1;
             }
@@ -639,7 +638,7 @@ namespace Tuner.UI.B.Views
                     // meanwhile nothing is sent.
                     if (_pendingStepInput >= 0 && _inputToSlot.TryGetValue(_pendingStepInput, out int s))
                     {
-                        Messenger.SendRouteMessage(3, s, _pendingStepOutput);
+                        Messenger.SendRouteMessage((int)Route.RouteTypes.Mix, s, _pendingStepOutput);
                         // A step down to zero on the input's last route releases its slot, as
                         // switching it off or typing zero does.
                         TryFreeSlot(_pendingStepInput);
@@ -653,8 +652,8 @@ namespace Tuner.UI.B.Views
 
         private void CommitValueInput(TextBox box)
         {
-            var ch = (Tuple<int, int>)box.Tag;
-            int input = ch.Item1, output = ch.Item2;
+            var cell = (Tuple<int, int>)box.Tag;
+            int input = cell.Item1, output = cell.Item2;
             // Unparsable text, such as an empty box, is replaced by the value stored in the model
             // and nothing is sent.
             if (!int.TryParse(box.Text, out int val))
@@ -702,7 +701,7 @@ namespace Tuner.UI.B.Views
                 tb.IsChecked = val > 0;
                 tb.Checked += Toggle_Changed;
                 tb.Unchecked += Toggle_Changed;
-                Messenger.SendRouteMessage(3, slot, output);
+                Messenger.SendRouteMessage((int)Route.RouteTypes.Mix, slot, output);
                 // Setting a cell to 0 by typing frees the slot the same way as switching it off,
                 // once no other output uses it.
                 if (val == 0)
